@@ -202,7 +202,7 @@ namespace FaxManScrubber
 				{
 				    // Extra pause after the process exits before opening a new FaxMan session.
 				    Thread.Sleep(5000);
-				    if(ServerParams.FaxService == ServerType.FaxMan4)
+				    if(ServerParams.FaxService == ServerType.FaxMan)
 				    {
 				        using (FaxMan fm = new FaxMan())
 				        {

@@ -1,6 +1,5 @@
 using System;
 using System.Timers;
-using GalraNo.Core.Diagnostics;
 using System.Reflection;
 
 namespace GalraNo.Faxing.FaxInterface

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
-using GalraNo.Data.DataInterface;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
-using GalraNo.Faxing.GatewayDrivers;
 
 namespace GalraNo.Faxing.FaxInterface
 {

@@ -31,7 +31,7 @@ namespace GalraNo.Faxing.FaxInterface
 
 		private ArrayList m_faxQueues = new ArrayList();
 
-        private System.Collections.Generic.Dictionary<string, GalraNo.Data.Cache>  m_dataCache = new System.Collections.Generic.Dictionary<string, GalraNo.Data.Cache>();
+        private System.Collections.Generic.Dictionary<string, Cache>  m_dataCache = new System.Collections.Generic.Dictionary<string, Cache>();
 
 		/// <summary>
 		/// Order matters: the cover page override database must load before the queues are read,
@@ -224,7 +224,7 @@ namespace GalraNo.Faxing.FaxInterface
             }
         }
 
-        public static System.Collections.Generic.Dictionary<string, GalraNo.Data.Cache> DataCache
+        public static System.Collections.Generic.Dictionary<string, Cache> DataCache
         {
             get
             {
@@ -253,7 +253,7 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 if (m_instance.m_dataCache.ContainsKey(queSrc.DataSource) == false)
                 {
-                    m_instance.m_dataCache.Add(queSrc.DataSource, new GalraNo.Data.Cache(queSrc.DataSource, queSrc.LoginName, queSrc.Password));
+                    m_instance.m_dataCache.Add(queSrc.DataSource, new Cache(queSrc.DataSource, queSrc.LoginName, queSrc.Password));
 
                     m_instance.m_dataCache[queSrc.DataSource].HidrateCache();
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Reflection;
-using GalraNo.Core.Diagnostics;
 
 namespace GalraNo.Faxing.FaxInterface
 {

@@ -51,29 +51,29 @@ namespace GalraNo.Faxing.FaxInterface
 			if(error.Source != null)
 			{
 				// Document stage errors (submit, convert, Xmlize) abort the job. Server send and
-				// check errors leave it ErrPending.
+				// check errors leave it submission_failure.
 				switch(error.Source)
 				{
 					case DocSubmit:
-						job.UpdateStatus(FaxStatus.Aborded, "Error submitting document -- " + error.Message, job.ServerRefId);
+						job.UpdateStatus(FaxStatus.document_error, "Error submitting document -- " + error.Message, job.ServerRefId);
 						return;
 					case DocPrepare:
-						job.UpdateStatus(FaxStatus.Aborded, "Error converting document -- " + error.Message, job.ServerRefId);
+						job.UpdateStatus(FaxStatus.document_error, "Error converting document -- " + error.Message, job.ServerRefId);
 						return;
 					case DocXmlize:
-						job.UpdateStatus(FaxStatus.Aborded, "Error while Xmlizing data -- " + error.Message, job.ServerRefId);
+						job.UpdateStatus(FaxStatus.document_error, "Error while Xmlizing data -- " + error.Message, job.ServerRefId);
 						return;
 					case ProtusSend:
-						job.UpdateStatus(FaxStatus.ErrPending, "Couldn't submit fax job to MyFax server -- " + error.Message, job.ServerRefId);
+						job.UpdateStatus(FaxStatus.submission_failure, "Couldn't submit fax job to MyFax server -- " + error.Message, job.ServerRefId);
 						return;
 					case ProtusCheck:
-						job.UpdateStatus(FaxStatus.ErrPending, "Couldn't check fax status from MyFax server -- " + error.Message, job.ServerRefId);
+						job.UpdateStatus(FaxStatus.submission_failure, "Couldn't check fax status from MyFax server -- " + error.Message, job.ServerRefId);
 						return;
 				}
 			}
 
 			// Fallback for a null or unknown Source, including exceptions not made by NewErr.
-			job.UpdateStatus(FaxStatus.ErrPending, error.Message, job.ServerRefId);
+			job.UpdateStatus(FaxStatus.submission_failure, error.Message, job.ServerRefId);
 		}
 	}
 

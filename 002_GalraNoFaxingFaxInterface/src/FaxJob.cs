@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text;
 
 using GalraNo.Data;
-using GalraNo.Faxing.Data;
 using GalraNo.Core;
 
 #endregion

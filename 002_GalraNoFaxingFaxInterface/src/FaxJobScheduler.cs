@@ -6,9 +6,7 @@ using System.Data;
 using System.Threading;
 using System.Collections;
 using System.Collections.Generic;
-using GalraNo.Core.DB;
 
-using DTIFAX5Lib;
 
 namespace GalraNo.Faxing.FaxInterface
 {

@@ -59,7 +59,10 @@ namespace GalraNo.Faxing.FaxInterface
 			
 			NgDiags.Debug(MethodInfo.GetCurrentMethod(), "Start Machine #{0} -- Port {1}  ", index, port);
 			m_process.Start();
-			if (!m_process.WaitForInputIdle(45000)) // wait for up to 45 seconds
+			// Mono's WaitForInputIdle returns at once, so on Unix the engine counts as idle once its
+			// port accepts a connection.
+			bool idle = Environment.OSVersion.Platform == PlatformID.Unix ? WaitForPort(port, 45000) : m_process.WaitForInputIdle(45000);
+			if (!idle) // wait for up to 45 seconds
 			{
 				throw new Exception(
 					String.Format(
@@ -81,6 +84,26 @@ namespace GalraNo.Faxing.FaxInterface
 				index, port, m_process.Id);
 		}
 		
+		private bool WaitForPort(int port, int timeout)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (watch.ElapsedMilliseconds < timeout && !m_process.HasExited)
+			{
+				try
+				{
+					using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("localhost", port))
+					{
+						return true;
+					}
+				}
+				catch (System.Net.Sockets.SocketException)
+				{
+					System.Threading.Thread.Sleep(200);
+				}
+			}
+			return false;
+		}
+
 		public void SendFax( FaxJob job)
 		{
 			const string REMOTE_CALL_FORMAT = @"... {0} fax [{1}] by machine #{2} PID:{3} ...";
@@ -124,7 +147,7 @@ namespace GalraNo.Faxing.FaxInterface
 		public bool CheckStatus(FaxJob job)
 		{
 			// True means the fax is finished. Every error path also returns true and marks the job
-			// completed, so polling stops.
+			// fatal, so polling stops.
 			bool bStatus = true;
 			lock (this)
 			{
@@ -145,16 +168,16 @@ namespace GalraNo.Faxing.FaxInterface
 					NgDiags.Debug( MethodInfo.GetCurrentMethod(), ex.GetType().FullName + " -- Stop Unwinding stack " );
 					FaxErrors.HandleAppErr(ex, job );
 
-					// If the provider errors it sets it taskstatus to set, We'll set the status to completed
+					// If the provider errors it sets it taskstatus to set, We'll set the status to fatal
 					// and point to the tiff file, if the file is not found on check fax below then we'll
 					// Sent the complete status to failed
 					bStatus = true;	// returning true checks to see if the file is done being modified
-					job.UpdateStatus( FaxStatus.completed, ex.Message);
+					job.UpdateStatus( FaxStatus.fatal, ex.Message);
 				}
 				catch (Exception e)
 				{
 					NgDiags.Debug( MethodInfo.GetCurrentMethod(), e.GetType().FullName + " -- Stop Unwinding stack " );
-					job.UpdateStatus(GalraNo.Faxing.FaxInterface.FaxStatus.completed, e.Message);
+					job.UpdateStatus(GalraNo.Faxing.FaxInterface.FaxStatus.fatal, e.Message);
 					bStatus = true;	// returning true checks to see if the file is done being modified
 				}
 			}

@@ -1,6 +1,4 @@
 using System;
-using GalraNo.Faxing.GatewayDrivers;
-using GalraNo.Data.DataInterface;
 using System.ServiceProcess;
 
 namespace GalraNo.Faxing.FaxInterface

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections;
 using System.Reflection;
 using System.ServiceProcess;
-using GalraNo.Faxing.GatewayDrivers;
 using Aspose.Words;
 using Aspose.Pdf;
 

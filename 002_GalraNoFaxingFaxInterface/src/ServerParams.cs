@@ -560,7 +560,7 @@ namespace GalraNo.Faxing.FaxInterface
             // Clears the rules before reloading, so a parse failure part way through leaves only
             // the rules read so far.
             m_params.m_faxDialingRule.Clear();
-            DataRow[] ruleRows = GalraNo.Faxing.FaxInterface.Database.FaxDialingRuleDB.Instance.GetAllRows();
+            DataRow[] ruleRows = FaxDialingRuleDB.Instance.GetAllRows();
             foreach (DataRow ruleRow in ruleRows)
             {
                 FaxDialingRule newRule = new FaxDialingRule();

@@ -108,7 +108,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 
 				// Mirrors a real submission: status is sending, not delivered, until CheckStatus
 				// runs.
-				status.Status = FaxStatus.sSending;
+				status.Status = FaxStatus.submitted;
 				status.StatusInfo = "RightFax fax submission success";
 				status.ServerRefId = GenerateNumber.GenerateNumericIDValue().ToString();
 			}
@@ -200,7 +200,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 				// Submit the fax
 				_rfSvc.SubmitFax(fax);
 			
-				status.Status = FaxStatus.sSending;
+				status.Status = FaxStatus.submitted;
 				status.StatusInfo = "RightFax fax submission success";
 				// The handle is stored as text and parsed back with int.Parse during status
 				// checks.
@@ -255,7 +255,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 			NgDiags.EnterScope(MethodInfo.GetCurrentMethod());
 			try
 			{
-				status.Status = FaxStatus.sReceived;
+				status.Status = FaxStatus.delivered;
 				status.StatusInfo = "RightFax fax delivery success";
 			}
 			finally  
@@ -281,7 +281,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 				_rfSvc.ConnectToServer(status.UserId, status.Password);
 				if (_rfSvc.IsFaxDone(nFaxHandle))
 				{
-					status.Status = FaxStatus.sReceived;
+					status.Status = FaxStatus.delivered;
 					status.StatusInfo = "Fax delivery successful";
 					isFaxComplete = true;
 				}
@@ -297,7 +297,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 				FaxErrors.PublishException(e, MethodInfo.GetCurrentMethod());
 				// Any error, including a deleted fax or a server error code thrown by IsFaxDone,
 				// ends polling as a failed send.
-				status.Status = FaxStatus.sSendFailed;
+				status.Status = FaxStatus.deliver_failure;
 				status.StatusInfo = "Fax delivery failed (" + e.Message + ")";
 				// Returning true stops further polling for this item.
 				isFaxComplete = true;
