@@ -700,13 +700,12 @@ namespace GalraNo.Faxing.FaxInterface
                                     // stray padding from a fixed-width column is not dialed.
                                     newNumber = row["dial_prefix"].ToString().Trim();
                                 }
-                                // When dial_area_code is null or starts with '0', only the leading
-                                // area code length (3 characters) is cut off. For "15551234567"
-                                // that leaves "51234567"; the '1' stays in place, so the cut is
-                                // not aligned with the area code position found above.
+                                // When dial_area_code is null or starts with '0', everything up to
+                                // the end of the area code found above is cut off. For
+                                // "15551234567" that leaves "1234567".
                                 if ((row["dial_area_code"].IsNull) || (row["dial_area_code"].GetChar() == '0'))
                                 {
-                                    newNumber += faxNumber.Substring(areaCode.Length);
+                                    newNumber += faxNumber.Substring((faxNumber.Length >= 11 && faxNumber[0] == '1' ? 1 : 0) + areaCode.Length);
                                 }
                                 else
                                 {

@@ -91,6 +91,8 @@ namespace GalraNo.Faxing.Tests
 			CreateRightFaxServer("inproc-" + Process.GetCurrentProcess().Id, AppDir);
 			ServerParams.Initialize(false);
 			LogFile.Instance().BeginNewLoggingSession();
+			FaxStatusDB.Filename = WorkingFolders.FaxDbsFolder + "FaxStatusDB.xml";
+			FaxStatusDB.Instance.LoadData();
 		}
 
 		public static string QueueFolder
