@@ -28,9 +28,9 @@ namespace GalraNo.Faxing.FaxInterface
 		private AppParams()
 		{
 			string	location = Assembly.GetExecutingAssembly().Location;
-			// The trailing backslash lets callers append a file name directly, as AppDir +
+			// The trailing separator lets callers append a file name directly, as AppDir +
 			// AppConfigName does.
-			m_appDir = new FileInfo(location).DirectoryName + "\\";
+			m_appDir = new FileInfo(location).DirectoryName + Path.DirectorySeparatorChar;
 			m_buildInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
 		}
 

@@ -25,7 +25,7 @@ namespace GalraNo.Faxing.FaxEngine
 			ServerParams.Initialize(true);
 
 			Form window = new Form();
-			window.Text = FaxMachine.FaxEngineApp + " #" + index;
+			window.Text = "GalraNo.Faxing.FaxEngine #" + index;
 			window.ShowInTaskbar = false;
 			window.WindowState = FormWindowState.Minimized;
 
