@@ -615,7 +615,7 @@ namespace FaxManScrubber
 					strArchiveFolder = Directory.GetParent(s).FullName;
 
 					// Get the folder name with the format YYYY-MM-DD
-					strArchiveDay = s.Substring(strArchiveFolder.Length + 1);
+					strArchiveDay = Path.GetFileName(s);
 
 					// Assumes a name of at least 10 characters; a shorter folder name throws,
 					// which the catch logs and which ends the purge of the remaining folders.
@@ -674,7 +674,7 @@ namespace FaxManScrubber
 						strArchiveFolder = Directory.GetParent(s).FullName;
 
 						// Get the folder name with the format YYYY-MM-DD
-						strArchiveDay = s.Substring(strArchiveFolder.Length + 1);
+						strArchiveDay = Path.GetFileName(s);
 
 						if(	int.TryParse(strArchiveDay.Substring(0, 4), out nYear) &&
 							int.TryParse(strArchiveDay.Substring(5, 2), out nMonth) &&
@@ -728,7 +728,7 @@ namespace FaxManScrubber
 					}
 					else
 					{
-						strIDName = "unique_id";
+						strIDName = "uniq_id";
 					}
 					
 					// Go thru all fax_result pending records
