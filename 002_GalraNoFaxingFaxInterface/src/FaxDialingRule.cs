@@ -199,7 +199,7 @@ namespace GalraNo.Faxing.FaxInterface
 				} // End foreach
 
 				// Has the entire mask been evaluted
-				if ((match) && (maskPosition < ruleMask.GetUpperBound(0)))
+				if ((match) && (maskPosition <= ruleMask.GetUpperBound(0)))
 				{
 
 					for (int i = maskPosition; i <= ruleMask.GetUpperBound(0); i++)

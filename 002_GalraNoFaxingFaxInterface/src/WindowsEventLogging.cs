@@ -25,10 +25,17 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 _logInstance = new EventLog(_eventLogName, ".", _eventSourceName);
 
-                // 16384 KB is a 16 MB log cap.
-                _logInstance.MaximumKilobytes = 16384; // 1024 * 16
-                // Once the log is full, entries older than 15 days may be overwritten.
-                _logInstance.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 15);    // retention.
+                try
+                {
+                    // 16384 KB is a 16 MB log cap.
+                    _logInstance.MaximumKilobytes = 16384; // 1024 * 16
+                    // Once the log is full, entries older than 15 days may be overwritten.
+                    _logInstance.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 15);    // retention.
+                }
+                catch (NotSupportedException)
+                {
+                    // Mono's event logs have no size cap or retention policy.
+                }
             }
             return _logInstance;
         }
