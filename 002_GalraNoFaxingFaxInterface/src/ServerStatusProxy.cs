@@ -74,9 +74,10 @@ namespace GalraNo.Faxing.FaxInterface
 
 		private ServerStatus CreateProxyObject(int httpPort)
 		{
-			// Must match the port, ApplicationName and object URI used in ServerAgent.Initialize.
+			// Must match the loopback address, port, ApplicationName and object URI used in
+			// ServerAgent.Initialize.
 			return (ServerStatus)Activator.GetObject(typeof(ServerStatus),
-				string.Format("http://localhost:{0}/GalraNo.Faxing.FaxService/ServerStatus", httpPort));
+				string.Format("http://{0}:{1}/GalraNo.Faxing.FaxService/ServerStatus", System.Net.IPAddress.Loopback, httpPort));
 		}
 
 	}

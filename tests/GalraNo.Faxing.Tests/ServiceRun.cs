@@ -14,6 +14,7 @@ namespace GalraNo.Faxing.Tests
 	{
 		public readonly string Dir;
 		public readonly Dictionary<string, string> Settings;
+		public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
 		private Process m_host;
 
 		public ServiceRun(string name, Action<Dictionary<string, string>> configure = null)
@@ -28,12 +29,21 @@ namespace GalraNo.Faxing.Tests
 		public string FaxStatusDB { get { return Settings["AppDataFolder"] + "FaxDBS/FaxStatusDB.xml"; } }
 		public string Log { get { return Settings["AppDataFolder"] + "FaxLOG/NgFaxMachine-Trace-0000.log"; } }
 
+		public bool LogSays(string text, int seconds)
+		{
+			return TestEnv.WaitFor(() => File.Exists(Log) && File.ReadAllText(Log).Contains(text), seconds);
+		}
+
 		public ServiceRun Start()
 		{
 			ProcessStartInfo start = new ProcessStartInfo("mono-service",
 				"--debug -l:" + Dir + "service.lock -d:" + Dir + " GalraNo.Faxing.FaxService.exe");
 			start.UseShellExecute = false;
 			start.WorkingDirectory = Dir;
+			foreach (KeyValuePair<string, string> variable in Environment)
+			{
+				start.EnvironmentVariables[variable.Key] = variable.Value;
+			}
 			m_host = Process.Start(start);
 			return this;
 		}

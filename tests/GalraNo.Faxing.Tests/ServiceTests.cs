@@ -73,6 +73,17 @@ namespace GalraNo.Faxing.Tests
 		}
 
 		[Fact]
+		public void EngineReportsAProviderItCannotCreate()
+		{
+			using (ServiceRun run = new ServiceRun("no-provider"))
+			{
+				File.Delete(run.Dir + "GalraNo.Faxing.SvcProvider.RightFax.dll");
+				run.Start();
+				Assert.True(run.LogSays("Machine startup failure -- Port:" + run.Settings["FaxMachineBasePort"] + "  Cannot create fax provider", 30));
+			}
+		}
+
+		[Fact]
 		public void EmulationModeDeliversWithoutTheServer()
 		{
 			using (ServiceRun run = new ServiceRun("emulation", s => s["EmulationMode"] = "true"))
