@@ -1,5 +1,3 @@
-using System;
-
 namespace GalraNo.Faxing.FaxInterface
 {
 	/// <summary>
@@ -32,12 +30,5 @@ namespace GalraNo.Faxing.FaxInterface
 		public string[] ValueNames { get { return m_valueNames; } }
 
 		public string[] Values { get { return m_values; } }
-
-		/// <summary>The value of the named setting, or null.</summary>
-		public string GetValue(string valueName)
-		{
-			int i = Array.FindIndex(m_valueNames, n => string.Equals(n, valueName, StringComparison.OrdinalIgnoreCase));
-			return i < 0 ? null : m_values[i];
-		}
 	}
 }

@@ -28,7 +28,7 @@ namespace GalraNo.Data
 			m_driver = new DBDriver(this);
 		}
 
-		public OdbcConnection Connection
+		internal OdbcConnection Connection
 		{
 			get { return m_connection; }
 		}
@@ -77,7 +77,7 @@ namespace GalraNo.Data
 		/// </summary>
 		public DBTableSchemaInfo GetTableSchema(string tableName)
 		{
-			DBTableSchemaInfo info = new DBTableSchemaInfo(tableName);
+			DBTableSchemaInfo info = new DBTableSchemaInfo();
 			using (SmartDataTable table = new SmartDataTable(
 				"SELECT column_name, data_type FROM information_schema.columns WHERE lower(table_name) = lower(@table) ORDER BY ordinal_position",
 				m_client, new SmartParam("@table", tableName)))
@@ -113,18 +113,7 @@ namespace GalraNo.Data
 	/// </summary>
 	public class DBTableSchemaInfo
 	{
-		private string m_tableName;
 		private Hashtable m_fields = new Hashtable(StringComparer.OrdinalIgnoreCase);
-
-		public DBTableSchemaInfo(string tableName)
-		{
-			m_tableName = tableName;
-		}
-
-		public string TableName
-		{
-			get { return m_tableName; }
-		}
 
 		public Hashtable Fields
 		{

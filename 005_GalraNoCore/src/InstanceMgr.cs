@@ -11,10 +11,5 @@ namespace GalraNo.Core
 		{
 			m_name = name;
 		}
-
-		public string Name
-		{
-			get { return m_name; }
-		}
 	}
 }

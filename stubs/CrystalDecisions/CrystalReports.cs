@@ -19,7 +19,6 @@ namespace CrystalDecisions.Shared
 	public class PdfFormatOptions
 	{
 		public bool UsePageRange { get; set; }
-		public int FirstPageNumber { get; set; }
 		public int LastPageNumber { get; set; }
 	}
 }

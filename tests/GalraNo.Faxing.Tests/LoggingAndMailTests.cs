@@ -124,22 +124,11 @@ namespace GalraNo.Faxing.Tests
 		[Fact]
 		public void SimMailSendsNothing()
 		{
-			AppConfigFile settings = new AppConfigFile(TestEnv.AppDir + ServerParams.AppConfigName, "appSettings");
-			settings["SimMail"] = "true";
-			settings.SaveFile();
-			try
-			{
-				FaxJob job = Faxes.Job("tif", "5551234567");
-				job.UpdateStatus(FaxStatus.delivered, "ok", "11");
-				MailSender.NotifyFaxStatus(job);
-				System.Threading.Thread.Sleep(500);
-				Assert.Empty(TestEnv.Smtp.MessagesWith(job.FMIFileInfo.NgFaxId));
-			}
-			finally
-			{
-				settings["SimMail"] = "false";
-				settings.SaveFile();
-			}
+			FaxJob job = Faxes.Job("tif", "5551234567");
+			job.UpdateStatus(FaxStatus.delivered, "ok", "11");
+			TestEnv.WithAppSetting("SimMail", "true", () => MailSender.NotifyFaxStatus(job));
+			System.Threading.Thread.Sleep(500);
+			Assert.Empty(TestEnv.Smtp.MessagesWith(job.FMIFileInfo.NgFaxId));
 		}
 	}
 }

@@ -124,27 +124,21 @@ namespace GalraNo.Faxing.Tests
 		[Fact]
 		public void EmulationModeSendsWithoutTheServer()
 		{
-			AppConfigFile settings = new AppConfigFile(TestEnv.AppDir + ServerParams.AppConfigName, "appSettings");
-			settings["EmulationMode"] = "true";
-			settings.SaveFile();
-			try
+			int faxesBefore = Directory.GetDirectories(Path.Combine(ServerFolder, "faxes")).Length;
+			FaxJob job = Faxes.Job("tif", "5551234567");
+			ItemStatus status = StatusOf(job);
+			status.Password = "wrong";
+			bool done = false;
+			TestEnv.WithAppSetting("EmulationMode", "true", () =>
 			{
-				int faxesBefore = Directory.GetDirectories(Path.Combine(ServerFolder, "faxes")).Length;
-				FaxJob job = Faxes.Job("tif", "5551234567");
-				ItemStatus status = StatusOf(job);
-				status.Password = "wrong";
 				m_provider.Send(new SentItem(job), ref status);
 				Assert.Equal(FaxStatus.submitted, status.Status);
 				Assert.True(FaxUtils.IsInt32(status.ServerRefId));
-				Assert.True(m_provider.CheckStatus(ref status));
-				Assert.Equal(FaxStatus.delivered, status.Status);
-				Assert.Equal(faxesBefore, Directory.GetDirectories(Path.Combine(ServerFolder, "faxes")).Length);
-			}
-			finally
-			{
-				settings["EmulationMode"] = "false";
-				settings.SaveFile();
-			}
+				done = m_provider.CheckStatus(ref status);
+			});
+			Assert.True(done);
+			Assert.Equal(FaxStatus.delivered, status.Status);
+			Assert.Equal(faxesBefore, Directory.GetDirectories(Path.Combine(ServerFolder, "faxes")).Length);
 		}
 	}
 }

@@ -93,8 +93,9 @@ namespace GalraNo.Faxing.Tests
 
 			ODBCDSN found = ODBCManager.UserDSNList.Single(d => d.DSNName == "TestEmr");
 			Assert.Equal("PostgreSQL Unicode", found.Driver);
-			Assert.Equal("emr", found.GetValue("Database"));
-			Assert.Equal("localhost", ODBCManager.GetUserDSN("TestEmr").GetValue("Servername"));
+			Assert.Equal("emr", found.Values[System.Array.IndexOf(found.ValueNames, "Database")]);
+			ODBCDSN single = ODBCManager.GetUserDSN("TestEmr");
+			Assert.Equal("localhost", single.Values[System.Array.IndexOf(single.ValueNames, "Servername")]);
 		}
 	}
 }

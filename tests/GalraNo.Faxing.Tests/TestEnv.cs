@@ -95,6 +95,24 @@ namespace GalraNo.Faxing.Tests
 			FaxStatusDB.Instance.LoadData();
 		}
 
+		/// <summary>Runs the action with an appSettings value of the shared settings file set.</summary>
+		public static void WithAppSetting(string key, string value, Action action)
+		{
+			AppConfigFile settings = new AppConfigFile(AppDir + ServerParams.AppConfigName, "appSettings");
+			string old = settings[key];
+			settings[key] = value;
+			settings.SaveFile();
+			try
+			{
+				action();
+			}
+			finally
+			{
+				settings[key] = old;
+				settings.SaveFile();
+			}
+		}
+
 		public static string QueueFolder
 		{
 			get { return ((FaxQueue)WorkingFolders.FaxQueues[0]).FolderPath; }
