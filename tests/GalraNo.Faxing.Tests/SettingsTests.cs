@@ -79,22 +79,26 @@ namespace GalraNo.Faxing.Tests
 		}
 
 		[Fact]
-		public void UserDsnIsReadFromTheRegistry()
+		public void DsnListsAreReadFromTheRegistry()
 		{
-			using (RegistryKey sources = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ODBC\ODBC.INI\ODBC Data Sources"))
+			foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
 			{
-				sources.SetValue("TestEmr", "PostgreSQL Unicode");
-			}
-			using (RegistryKey dsn = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ODBC\ODBC.INI\TestEmr"))
-			{
-				dsn.SetValue("Database", "emr");
-				dsn.SetValue("Servername", "localhost");
+				using (RegistryKey sources = root.CreateSubKey(@"SOFTWARE\ODBC\ODBC.INI\ODBC Data Sources"))
+				{
+					sources.SetValue(root == Registry.CurrentUser ? "UserEmr" : "SystemEmr", "PostgreSQL Unicode");
+				}
+				using (RegistryKey dsn = root.CreateSubKey(@"SOFTWARE\ODBC\ODBC.INI\" + (root == Registry.CurrentUser ? "UserEmr" : "SystemEmr")))
+				{
+					dsn.SetValue("Database", "emr");
+					dsn.SetValue("Servername", "localhost");
+				}
 			}
 
-			ODBCDSN found = ODBCManager.UserDSNList.Single(d => d.DSNName == "TestEmr");
-			Assert.Equal("PostgreSQL Unicode", found.Driver);
-			Assert.Equal("emr", found.Values[System.Array.IndexOf(found.ValueNames, "Database")]);
-			ODBCDSN single = ODBCManager.GetUserDSN("TestEmr");
+			ODBCDSN user = ODBCManager.UserDSNList.Single(d => d.DSNName == "UserEmr");
+			Assert.Equal("PostgreSQL Unicode", user.Driver);
+			Assert.Equal("emr", user.Values[System.Array.IndexOf(user.ValueNames, "Database")]);
+			Assert.Contains(ODBCManager.SystemDSNList, d => d.DSNName == "SystemEmr");
+			ODBCDSN single = ODBCManager.GetSystemDSN("SystemEmr");
 			Assert.Equal("localhost", single.Values[System.Array.IndexOf(single.ValueNames, "Servername")]);
 		}
 	}
