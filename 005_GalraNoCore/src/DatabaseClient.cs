@@ -12,13 +12,11 @@ namespace GalraNo.Data
 	/// </summary>
 	public class DatabaseClient : IDisposable
 	{
-		private InstanceMgr m_owner;
 		private OdbcConnection m_connection;
 		private DBDriver m_driver;
 
 		public DatabaseClient(InstanceMgr owner, string dsn, string login, string password)
 		{
-			m_owner = owner;
 			OdbcConnectionStringBuilder builder = new OdbcConnectionStringBuilder();
 			builder["DSN"] = dsn;
 			if (!string.IsNullOrEmpty(login)) builder["UID"] = login;

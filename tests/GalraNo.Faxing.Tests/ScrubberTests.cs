@@ -134,9 +134,9 @@ namespace GalraNo.Faxing.Tests
 			}))
 			{
 				run.Start();
-				Assert.True(TestEnv.WaitFor(() => File.Exists(run.Log) && File.ReadAllText(run.Log).Contains("FaxManScrubber Started"), 180));
+				Assert.True(run.LogSays("FaxManScrubber Started", 180));
 				Assert.Contains("Starting FaxManScrubber!", File.ReadAllText(run.Log));
-				Assert.True(TestEnv.WaitFor(() => File.ReadAllText(run.Log).Contains("FaxManScrubber Done!"), 60));
+				Assert.True(run.LogSays("FaxManScrubber Done!", 60));
 			}
 		}
 	}

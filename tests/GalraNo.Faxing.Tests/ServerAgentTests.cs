@@ -115,10 +115,15 @@ namespace GalraNo.Faxing.Tests
 		{
 			string check = "Check for coverpage override, Location " + location + ", Practice Override Clinic";
 			string chosen = "Coverpage overridden, new cover is ";
-			Assert.True(TestEnv.WaitFor(() => File.Exists(run.Log) && File.ReadAllText(run.Log).Contains(check) &&
-				File.ReadAllText(run.Log).IndexOf(chosen, File.ReadAllText(run.Log).IndexOf(check)) > 0, 60), File.ReadAllText(run.Log));
-			string log = File.ReadAllText(run.Log);
-			string line = log.Substring(log.IndexOf(chosen, log.IndexOf(check)) + chosen.Length);
+			string log = string.Empty;
+			Func<int> chosenAt = () =>
+			{
+				log = File.Exists(run.Log) ? File.ReadAllText(run.Log) : string.Empty;
+				int checkAt = log.IndexOf(check);
+				return checkAt < 0 ? -1 : log.IndexOf(chosen, checkAt);
+			};
+			Assert.True(TestEnv.WaitFor(() => chosenAt() > 0, 60), log);
+			string line = log.Substring(chosenAt() + chosen.Length);
 			return line.Substring(0, line.IndexOf('\n')).Trim();
 		}
 	}

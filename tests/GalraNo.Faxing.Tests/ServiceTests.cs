@@ -22,9 +22,7 @@ namespace GalraNo.Faxing.Tests
 
 		private static string DropWithEmrRow(ServiceRun run, string number)
 		{
-			string id = Guid.NewGuid().ToString();
-			Emr.Execute("INSERT INTO fax_result (fax_result_id, fax_status, doc_id) VALUES (?, 'Pending', '')", Guid.Parse(id));
-			return Faxes.Drop(run.Queue, "tif", number, id: id);
+			return Faxes.Drop(run.Queue, "tif", number, id: Emr.NewPendingFax().ToString());
 		}
 
 		[Fact]
