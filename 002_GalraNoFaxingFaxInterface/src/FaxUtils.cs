@@ -202,7 +202,7 @@ namespace GalraNo.Faxing.FaxInterface
                     {
                         string ext = Path.GetExtension(sf).ToLower();
                         string df = destPath + name + ext;
-                        string file = srcPath + name + ext;
+                        string file = srcPath + name + Path.GetExtension(sf);
                         // ".fmf" files are always deleted rather than moved. PDFs are deleted only
                         // when removePdf is set, and are moved otherwise.
                         if (ext == ".fmf" || (ext == ".pdf" && removePdf == true))   // ".FMF"

@@ -112,6 +112,7 @@ public class MailSender
             smtpIn = smtpClient.GetStream();
 
             message = new StringWriter();
+            message.NewLine = "\r\n";
 
             message.WriteLine("Subject: " + subject);
             message.WriteLine("To: " + toAddr);
@@ -129,6 +130,7 @@ public class MailSender
 
             stdIn = new StreamReader(smtpIn);
             stdOut = new StreamWriter(smtpIn);
+            stdOut.NewLine = "\r\n";
 
             // The server greets first; reading its 220 banner before sending HELO keeps each
             // command paired with its own reply.

@@ -40,6 +40,21 @@ namespace GalraNo.Faxing.Tests
 			return Messages.FindAll(m => m.Contains(text));
 		}
 
+		/// <summary>Reads one line and tells whether it ended in CR LF; null at the end of the stream.</summary>
+		private static string ReadLine(Stream stream, out bool crlf)
+		{
+			List<byte> bytes = new List<byte>();
+			int b;
+			while ((b = stream.ReadByte()) != -1 && b != '\n')
+			{
+				bytes.Add((byte)b);
+			}
+			crlf = b == '\n' && bytes.Count > 0 && bytes[bytes.Count - 1] == '\r';
+			if (b == -1 && bytes.Count == 0) return null;
+			if (crlf) bytes.RemoveAt(bytes.Count - 1);
+			return Encoding.ASCII.GetString(bytes.ToArray());
+		}
+
 		private void Serve()
 		{
 			while (true)
@@ -47,19 +62,24 @@ namespace GalraNo.Faxing.Tests
 				using (TcpClient client = m_listener.AcceptTcpClient())
 				using (NetworkStream stream = client.GetStream())
 				{
-					StreamReader reader = new StreamReader(stream);
 					StreamWriter writer = new StreamWriter(stream) { NewLine = "\r\n", AutoFlush = true };
 					writer.WriteLine("220 localhost ready");
 					string line;
-					while ((line = reader.ReadLine()) != null)
+					bool crlf;
+					while ((line = ReadLine(stream, out crlf)) != null)
 					{
 						lock (m_messages) Commands.Add(line);
+						if (!crlf)
+						{
+							writer.WriteLine("500 command line must end in CR LF");
+							continue;
+						}
 						string verb = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line;
 						if (verb == "DATA")
 						{
 							writer.WriteLine("354 end with .");
 							StringBuilder message = new StringBuilder();
-							while ((line = reader.ReadLine()) != null && line != ".")
+							while ((line = ReadLine(stream, out crlf)) != null && line != ".")
 							{
 								message.AppendLine(line);
 							}

@@ -37,7 +37,7 @@ namespace GalraNo.Faxing.Tests
 		{
 			string src = TestEnv.Root + "move-src/", dest = TestEnv.Root + "move-dest/";
 			Directory.CreateDirectory(src);
-			foreach (string name in new[] { "A.fmi", "A.tif", "A.pdf", "A.fmf", "A.Cover.PDF", "B.tif" })
+			foreach (string name in new[] { "A.fmi", "A.TIF", "A.PDF", "A.fmf", "A.Cover.PDF", "B.tif" })
 			{
 				File.WriteAllText(src + name, name);
 			}
