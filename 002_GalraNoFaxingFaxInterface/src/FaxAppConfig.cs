@@ -669,12 +669,14 @@ namespace GalraNo.Faxing.FaxInterface
                 {
                     // Get area code from faxNumber
                     string areaCode = string.Empty;
+                    int areaCodeStart = 0;
                     // A leading '1' with at least 11 digits is taken as a country code, so the
                     // area code is the next three digits; "15551234567" gives "555", while
                     // "5551234567" gives "555" from the start. Numbers shorter than 10 digits get
                     // no area code and are returned unchanged.
                     if ((faxNumber.Length >= 11) && (faxNumber[0] == '1'))
                     {
+                        areaCodeStart = 1;
                         areaCode = faxNumber.Substring(1, 3);
                     }
                     else if (faxNumber.Length >= 10)
@@ -705,7 +707,7 @@ namespace GalraNo.Faxing.FaxInterface
                                 // "15551234567" that leaves "1234567".
                                 if ((row["dial_area_code"].IsNull) || (row["dial_area_code"].GetChar() == '0'))
                                 {
-                                    newNumber += faxNumber.Substring((faxNumber.Length >= 11 && faxNumber[0] == '1' ? 1 : 0) + areaCode.Length);
+                                    newNumber += faxNumber.Substring(areaCodeStart + areaCode.Length);
                                 }
                                 else
                                 {

@@ -33,13 +33,20 @@ namespace GalraNo.Data
 
 		private OdbcCommand CreateCommand(string sql, SmartParam[] parameters)
 		{
-			OdbcCommand command = m_client.Connection.CreateCommand();
 			ArrayList values = new ArrayList();
-			command.CommandText = ParamPattern.Replace(sql, delegate(Match m)
+			string text = ParamPattern.Replace(sql, delegate(Match m)
 			{
 				values.Add(FindParam(parameters, m.Value).Value);
 				return "?";
 			});
+			return CreateCommand(text, values);
+		}
+
+		/// <summary>A command whose ? placeholders take the given values in order.</summary>
+		private OdbcCommand CreateCommand(string text, ArrayList values)
+		{
+			OdbcCommand command = m_client.Connection.CreateCommand();
+			command.CommandText = text;
 			foreach (object value in values)
 			{
 				command.Parameters.Add(new OdbcParameter { Value = value ?? DBNull.Value });
@@ -112,13 +119,8 @@ namespace GalraNo.Data
 					sql.Append(i == 0 ? " WHERE " : " AND ").Append(keys[i]).Append(" = ?");
 					values.Add(row[keys[i], DataRowVersion.Original]);
 				}
-				using (OdbcCommand command = m_client.Connection.CreateCommand())
+				using (OdbcCommand command = CreateCommand(sql.ToString(), values))
 				{
-					command.CommandText = sql.ToString();
-					foreach (object value in values)
-					{
-						command.Parameters.Add(new OdbcParameter { Value = value });
-					}
 					command.ExecuteNonQuery();
 				}
 			}
