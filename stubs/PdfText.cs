@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace Stubs.Pdf
 {
@@ -81,12 +80,6 @@ namespace Stubs.Pdf
 			trailer.AppendFormat("trailer\n<< /Size {0} /Root 1 0 R >>\nstartxref\n{1}\n%%EOF\n", objects.Count + 1, xref);
 			Append(output, trailer.ToString());
 			return output.ToArray();
-		}
-
-		/// <summary>Counts the page objects of a PDF.</summary>
-		public static int CountPages(byte[] pdf)
-		{
-			return Regex.Matches(Latin1.GetString(pdf), @"/Type\s*/Page\b(?!s)").Count;
 		}
 
 		private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);

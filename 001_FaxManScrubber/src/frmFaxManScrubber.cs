@@ -177,21 +177,21 @@ namespace FaxManScrubber
 				// Purge Log files
 				if(ServerParams.PurgeLogFilesDays > 0)
 				{
-					// This overwrites m_lastDayToSave, so every later step, including the FaxMan4
-					// log scrub, uses the last cutoff set here rather than AgedData.
-					m_lastDayToSave = DateTime.Now.AddDays(ServerParams.PurgeLogFilesDays * -1);
-					Logger.Log(MethodBase.GetCurrentMethod(), "Purge log files: Last day to save is " + m_lastDayToSave.Date.ToString());
+					// The purge cutoffs are kept apart from m_lastDayToSave, so the FaxMan4 log
+					// scrub below still uses the AgedData cutoff.
+					DateTime lastDayToPurge = DateTime.Now.AddDays(ServerParams.PurgeLogFilesDays * -1);
+					Logger.Log(MethodBase.GetCurrentMethod(), "Purge log files: Last day to save is " + lastDayToPurge.Date.ToString());
 					
-					PurgeLogFiles(m_lastDayToSave);
+					PurgeLogFiles(lastDayToPurge);
 				}
 
 				// Purge Fax files
 				if(ServerParams.PurgeFaxFilesDays > 0)
 				{
-					m_lastDayToSave = DateTime.Now.AddDays(ServerParams.PurgeFaxFilesDays * -1);
-					Logger.Log(MethodBase.GetCurrentMethod(), "Purge fax files: Last day to save is " + m_lastDayToSave.Date.ToString());
+					DateTime lastDayToPurge = DateTime.Now.AddDays(ServerParams.PurgeFaxFilesDays * -1);
+					Logger.Log(MethodBase.GetCurrentMethod(), "Purge fax files: Last day to save is " + lastDayToPurge.Date.ToString());
 
-					PurgeFaxFiles(m_lastDayToSave);
+					PurgeFaxFiles(lastDayToPurge);
 				}
 
 				// ReconcileFaxResultTable
@@ -383,7 +383,12 @@ namespace FaxManScrubber
 				string strQueueFolder, strFaxID;
 				foreach(DataRow dr in drA)
 				{
-					sentTime = DateTime.Parse(dr["SentTime"].ToString()).Date;
+					// A row without a readable SentTime has no day to archive under, so it is kept.
+					if(!DateTime.TryParse(dr["SentTime"].ToString(), out sentTime))
+					{
+						continue;
+					}
+					sentTime = sentTime.Date;
 
 					// Is this row older than the last day to save?
 					if(lastDayToSave.Date >= sentTime.Date)
@@ -627,7 +632,7 @@ namespace FaxManScrubber
 						dtFolderDay = new DateTime(nYear, nMonth, nDay);
 
 						// Is this folder older than the last day 
-						if(dtFolderDay.CompareTo(lastDayToSave) < 0)
+						if(dtFolderDay.CompareTo(lastDayToSave.Date) < 0)
 						{
 							// Delete the folder
 							Directory.Delete(s, true);
@@ -655,11 +660,14 @@ namespace FaxManScrubber
 			// Purge fax files
 			try
 			{
-				// A queue without an Archive folder throws and ends the purge for all remaining
-				// queues.
+				// A queue without an Archive folder has nothing to purge and is skipped.
 				foreach(FaxQueue fq in WorkingFolders.FaxQueues)
 				{
 					Logger.Log(MethodBase.GetCurrentMethod(), "Purging queue " + fq.FolderPath + " ...");
+					if(!Directory.Exists(fq.FolderPath + @"Archive\"))
+					{
+						continue;
+					}
 
 					// Get all the archive folders
 					string[] astrFolders = Directory.GetDirectories(fq.FolderPath + @"Archive\");
@@ -684,7 +692,7 @@ namespace FaxManScrubber
 							dtFolderDay = new DateTime(nYear, nMonth, nDay);
 
 							// Is this folder older than the last day 
-							if(dtFolderDay.CompareTo(lastDayToSave) < 0)
+							if(dtFolderDay.CompareTo(lastDayToSave.Date) < 0)
 							{
 								// Delete the folder
 								Directory.Delete(s, true);

@@ -16,6 +16,7 @@ namespace GalraNo.Faxing.FaxInterface
         /// </summary>
         private static string _sFileName = string.Empty;
         private static CoverPageOverrideDB m_dsCoverPageOverrideDB = null;
+        private static readonly object m_instanceLock = new object();
         private object m_lockObject = new object();
         
         // private constructor
@@ -26,15 +27,18 @@ namespace GalraNo.Faxing.FaxInterface
         // static public member function
         static public CoverPageOverrideDB Instance
         {
-            // The null check is not locked, so two threads hitting the first access together could
-            // each build their own instance.
+            // The null check is locked, so threads hitting the first access together share one
+            // instance.
             get
             {
-                if (m_dsCoverPageOverrideDB == null)
+                lock (m_instanceLock)
                 {
-                    m_dsCoverPageOverrideDB = new CoverPageOverrideDB();
+                    if (m_dsCoverPageOverrideDB == null)
+                    {
+                        m_dsCoverPageOverrideDB = new CoverPageOverrideDB();
+                    }
+                    return m_dsCoverPageOverrideDB;
                 }
-                return m_dsCoverPageOverrideDB;
             }
         }
 
@@ -89,35 +93,39 @@ namespace GalraNo.Faxing.FaxInterface
 
         public void SaveData()
         {
-            if (_sFileName != string.Empty)
+            // The same lock as the other save methods, so the set is not written while being edited.
+            lock (this.m_lockObject)
             {
-                // The write helper opens with FileMode.Truncate, which needs the file to exist;
-                // every retry fails until the timeout if LoadData has not created it.
-                using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+                if (_sFileName != string.Empty)
                 {
-                    if (fsWrite != null)
+                    // The write helper opens with FileMode.Truncate, which needs the file to exist;
+                    // every retry fails until the timeout if LoadData has not created it.
+                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
                     {
-                        // save data to the file
-                        GetDataSet().WriteXml(fsWrite);
+                        if (fsWrite != null)
+                        {
+                            // save data to the file
+                            GetDataSet().WriteXml(fsWrite);
 
-                        fsWrite.Close();
-                    }
-                    else
-                    {
-                        throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+                            fsWrite.Close();
+                        }
+                        else
+                        {
+                            throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+                        }
                     }
                 }
-            }
-            else
-            {
-                throw new InvalidOperationException("The file name is blank");
+                else
+                {
+                    throw new InvalidOperationException("The file name is blank");
+                }
             }
         }
 
         public void DeleteRecordAndSave(string dataSource, string id)
         {
             // The lock covers both the row change and the write, so a concurrent UpdateAndSave
-            // cannot write a half-edited set. SaveData does not take this lock.
+            // cannot write a half-edited set. SaveData takes this lock too.
             lock (this.m_lockObject)
             {
                 if (_sFileName != string.Empty)

@@ -39,20 +39,28 @@ namespace GalraNo.Faxing.FaxInterface
                 {
                     NgDiags.Debug(MethodBase.GetCurrentMethod(), "Loading " + strSrc);
 
-                    m_rptDoc.Load(strSrc);
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Load succeeded");
+                    // The shared document is closed even when the load, the export or the page
+                    // count fails.
+                    try
+                    {
+                        m_rptDoc.Load(strSrc);
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Load succeeded");
 
-                    m_rptDoc.ExportToDisk(ExportFormatType.PortableDocFormat, strDest);
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Exported");
+                        m_rptDoc.ExportToDisk(ExportFormatType.PortableDocFormat, strDest);
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Exported");
 
-                    // The result reflects only whether the output file exists after export, not
-                    // whether the export wrote a complete document.
-                    res = File.Exists(strDest);
-                    // The page count comes from the report just exported, so it must be read
-                    // before Close releases the document.
-                    numberOfPages = m_rptDoc.FormatEngine.GetLastPageNumber(new ReportPageRequestContext());
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Complete {0} pages - File exist? = {1}", numberOfPages.ToString(), res.ToString());
-                    m_rptDoc.Close();
+                        // The result reflects only whether the output file exists after export, not
+                        // whether the export wrote a complete document.
+                        res = File.Exists(strDest);
+                        // The page count comes from the report just exported, so it must be read
+                        // before Close releases the document.
+                        numberOfPages = m_rptDoc.FormatEngine.GetLastPageNumber(new ReportPageRequestContext());
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Complete {0} pages - File exist? = {1}", numberOfPages.ToString(), res.ToString());
+                    }
+                    finally
+                    {
+                        m_rptDoc.Close();
+                    }
                 }
                 else
                 {
@@ -94,19 +102,26 @@ namespace GalraNo.Faxing.FaxInterface
                 ReportDocument doc = new ReportDocument();
                 if (doc != null)
                 {
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Loading " + strSrc);
-                    doc.Load(strSrc);
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Load succeeded");
-                    doc.ExportToDisk(ExportFormatType.WordForWindows, strDest);
-                    PdfFormatOptions opt = new PdfFormatOptions();
-                    opt.UsePageRange = false;
-                    // These options are never passed to the export, so this page number does not
-                    // reflect the exported document.
-                    int numberOfPages = opt.LastPageNumber;
-                    res = File.Exists(strDest);
-                    NgDiags.Debug(MethodBase.GetCurrentMethod(), "Complete -- File exist? = " + res);
-                    doc.Close();
-                    doc.Dispose();
+                    // The document is closed and disposed even when the load or the export fails.
+                    try
+                    {
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Loading " + strSrc);
+                        doc.Load(strSrc);
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Load succeeded");
+                        doc.ExportToDisk(ExportFormatType.WordForWindows, strDest);
+                        PdfFormatOptions opt = new PdfFormatOptions();
+                        opt.UsePageRange = false;
+                        // These options are never passed to the export, so this page number does not
+                        // reflect the exported document.
+                        int numberOfPages = opt.LastPageNumber;
+                        res = File.Exists(strDest);
+                        NgDiags.Debug(MethodBase.GetCurrentMethod(), "Complete -- File exist? = " + res);
+                    }
+                    finally
+                    {
+                        doc.Close();
+                        doc.Dispose();
+                    }
                 }
                 else
                 {

@@ -14,6 +14,7 @@ namespace GalraNo.Faxing.FaxInterface
 
 
 		private static FaxDialingRuleDB m_dsFaxDialingRuleDB = null;
+		private static readonly object m_instanceLock = new object();
 		/// <summary>
 		/// Intance to be used only if rules arrangement remain unchanged. For any 
 		/// modification in the rules DB, Use SyncUpdate function of the instance 
@@ -23,11 +24,14 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			get
 			{
-				if (m_dsFaxDialingRuleDB == null)
+				lock (m_instanceLock)
 				{
-					m_dsFaxDialingRuleDB = new FaxDialingRuleDB();
+					if (m_dsFaxDialingRuleDB == null)
+					{
+						m_dsFaxDialingRuleDB = new FaxDialingRuleDB();
+					}
+					return m_dsFaxDialingRuleDB;
 				}
-				return m_dsFaxDialingRuleDB;
 			}
 		}
 

@@ -156,7 +156,7 @@ namespace GalraNo.Faxing.FaxInterface
 				DataColumn dcPrepend = dtSource.Columns.Add();
 				dcPrepend.ColumnName = "Prepend";
 				dcPrepend.DataType = typeof(string);
-				dcPrepend.DefaultValue = (int)0;
+				dcPrepend.DefaultValue = "";
 
 				DataColumn dcStripTrailingCount = dtSource.Columns.Add();
 				dcStripTrailingCount.ColumnName = "StripTrailingCount";
@@ -166,7 +166,7 @@ namespace GalraNo.Faxing.FaxInterface
 				DataColumn dcAppend = dtSource.Columns.Add();
 				dcAppend.ColumnName = "Append";
 				dcAppend.DataType = typeof(string);
-				dcAppend.DefaultValue = (int)0;
+				dcAppend.DefaultValue = "";
 
 				DataColumn[] colArray = { dcRuleId };
 				dtSource.PrimaryKey = colArray;

@@ -131,6 +131,10 @@ namespace GalraNo.Faxing.FaxInterface
 				job._jobId            = row["JobID"].ToString();
 				job._filename         = row["FaxID"].ToString() + ".fmi";
 				job._faxQueue         = faxQueue;
+				// Until the fmi is read below, the job carries the row's fax id, so that a failure
+				// is saved and reported under that id.
+				job._FMIFileInfo      = new FmiFile();
+				job._FMIFileInfo.NgFaxId = row["FaxID"].ToString();
 				// The saved StatusCode text is parsed back with case ignored. An unknown value
 				// throws, and the row is then closed as submission_failure.
 				job._statusCode       = (FaxStatus) Enum.Parse(typeof(FaxStatus), row["StatusCode"].ToString(),true);
@@ -673,6 +677,7 @@ namespace GalraNo.Faxing.FaxInterface
 				// Will need to go through the cache from the queue
 				this.m_practiceData  = WorkingFolders.DataCache[this._faxQueue.DataSource].GetPractice( finalPracticeId);
 				this.m_locationData  = WorkingFolders.DataCache[this._faxQueue.DataSource].GetLocation( finalLocationId);
+				found = true;
 			}
 			else
 			{
@@ -681,7 +686,7 @@ namespace GalraNo.Faxing.FaxInterface
 				m_locationData = new LocationData( Guid.Empty, _FMIFileInfo.FromCompany, "", "", "", "", "", ServerParams.FromTelephoneNumber, ServerParams.FaxFromPhoneNumber);
 			}
 
-			// found is never set to true, so this always returns false, even when data was loaded.
+			// True when the practice and location were found for the fax.
 			return found;
 		}
 	}

@@ -511,8 +511,10 @@ namespace GalraNo.Faxing.FaxInterface
                                     }
                                     job.UpdateStatus(FaxStatus.submission_failure, waitingMsg);
 
-                                    // A job that has failed is not enqueued again here.
+                                    // A failed job is polled at once, which retries it or records
+                                    // its final status.
                                     job.NoPollDelay();
+                                    QueueJobPolling(job);
                                 }
                                 else
                                 {
@@ -688,43 +690,51 @@ namespace GalraNo.Faxing.FaxInterface
             NgDiags.EnterScope(MethodInfo.GetCurrentMethod());
             do
             {
-                if (!firstTime)
+                try
                 {
-                    qDBConnected = true;
-                    NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! master Q {0}", masterFaxFileQueue.Count.ToString());
-                    foreach (FaxQueue q in WorkingFolders.FaxQueues)
+                    if (!firstTime)
                     {
-                        NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"DB Connection {0} Checking!", q.DataSource);
-                        if (!q.CheckDatabaseConnection())
+                        qDBConnected = true;
+                        NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! master Q {0}", masterFaxFileQueue.Count.ToString());
+                        foreach (FaxQueue q in WorkingFolders.FaxQueues)
                         {
-                            qDBConnected = false;
-                        }
-                    }
-                    if (!qDBConnected)
-                    {
-                        if (statusDBConnected)
-                        {
-                            NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! Send email notification for DB Disconnect!");
-                            // An empty AdminEmail turns off the notification but the connection
-                            // state is still tracked.
-                            if (ServerParams.AdminEmail != string.Empty)
+                            NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"DB Connection {0} Checking!", q.DataSource);
+                            if (!q.CheckDatabaseConnection())
                             {
-                                ServerStatus ss = new ServerStatus();
-                                string body = ss.GetDBConnectionStatusDetails() + "\n" + DateTime.Now.ToString();
-                                MailSender.SendText(ServerParams.AdminEmail, "Database disconnected", body);
-                                ss = null;
+                                qDBConnected = false;
                             }
                         }
+                        if (!qDBConnected)
+                        {
+                            if (statusDBConnected)
+                            {
+                                NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! Send email notification for DB Disconnect!");
+                                // An empty AdminEmail turns off the notification but the connection
+                                // state is still tracked.
+                                if (ServerParams.AdminEmail != string.Empty)
+                                {
+                                    ServerStatus ss = new ServerStatus();
+                                    string body = ss.GetDBConnectionStatusDetails() + "\n" + DateTime.Now.ToString();
+                                    MailSender.SendText(ServerParams.AdminEmail, "Database disconnected", body);
+                                    ss = null;
+                                }
+                            }
+                        }
+                        // Remembering the last state means only the change from connected to
+                        // disconnected sends mail; it is not repeated while the database stays down,
+                        // and it is sent again after it has come back and dropped again.
+                        statusDBConnected = qDBConnected;
                     }
-                    // Remembering the last state means only the change from connected to
-                    // disconnected sends mail; it is not repeated while the database stays down,
-                    // and it is sent again after it has come back and dropped again.
-                    statusDBConnected = qDBConnected;
+                    else
+                    {
+                        NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! bypass first time");
+                        firstTime = false;
+                    }
                 }
-                else
+                catch (System.Exception e)
                 {
-                    NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"Health Check! bypass first time");
-                    firstTime = false;
+                    // A failed pass is published, and the next one runs after the interval.
+                    FaxErrors.PublishException(e, MethodInfo.GetCurrentMethod());
                 }
             }
             while (m_evStopThreads.WaitOne(ServerParams.DBHealthCheckInterval * 1000, false) == false);

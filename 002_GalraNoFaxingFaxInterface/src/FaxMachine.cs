@@ -64,6 +64,11 @@ namespace GalraNo.Faxing.FaxInterface
 			bool idle = Environment.OSVersion.Platform == PlatformID.Unix ? WaitForPort(port, 45000) : m_process.WaitForInputIdle(45000);
 			if (!idle) // wait for up to 45 seconds
 			{
+				// The engine that did not come up is stopped and released before the failure is
+				// reported.
+				if (!m_process.HasExited)
+					m_process.Kill();
+				m_process.Dispose();
 				throw new Exception(
 					String.Format(
 						"Creating fax process #{0} at port {1} failed. Timed out after 30 seconds.", index, port)
@@ -210,13 +215,18 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (!m_process.HasExited)
 				{
-					// Asks the provider to stop before the process is killed; any failure here
-					// lands in the catch and is logged.
-					m_faxProvider.StopProvider();
-					if( m_process.Responding )
-						m_process.CloseMainWindow();
-					m_process.Kill();
-					m_process.Dispose();
+					// Asks the provider to stop before the process is killed; the process is
+					// killed even when that fails, and any failure lands in the catch and is logged.
+					try
+					{
+						m_faxProvider.StopProvider();
+						if( m_process.Responding )
+							m_process.CloseMainWindow();
+					}
+					finally
+					{
+						m_process.Kill();
+					}
 					Logger.Internal(MethodInfo.GetCurrentMethod(), 
 						"Machine #{0} port:{1} PID:{2} is NOW stopped...",
 						this.Index, this.Port, m_process.Id);
@@ -234,6 +244,10 @@ namespace GalraNo.Faxing.FaxInterface
 					"Machine #{0} port:{1} PID:{2} -- Error during shutdown---> {3}",
 					Index, Port, m_process.Id, e.Message);
 				FaxErrors.PublishException(e, MethodInfo.GetCurrentMethod());
+			}
+			finally
+			{
+				m_process.Dispose();
 			}
 		}
 	}

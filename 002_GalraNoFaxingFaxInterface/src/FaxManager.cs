@@ -95,7 +95,11 @@ namespace GalraNo.Faxing.FaxInterface
 
                     ServerAgent.Initialize();
 
-                    FaxManager.Instance().Run();
+                    // A failed Run clears the instance too, so a later Start can retry.
+                    if (!FaxManager.Instance().Run())
+                    {
+                        m_manager = null;
+                    }
                 }
             }
             catch (Exception ex)
@@ -121,7 +125,7 @@ namespace GalraNo.Faxing.FaxInterface
                 NgDiags.EnterScope(MethodInfo.GetCurrentMethod());
             Logger.Log(MethodInfo.GetCurrentMethod(), "{0} is Stopping", serviceName);
 
-            // Instance() creates a fresh manager when none exists, and its Dispose then joins
+            // Instance() creates a fresh manager when none exists, and its Dispose then skips the
             // threads that were never started.
             Instance().Dispose();
             }
@@ -222,11 +226,13 @@ namespace GalraNo.Faxing.FaxInterface
                    Thread.Sleep(300000);
                }
                Logger.Log(MethodInfo.GetCurrentMethod(), "Starting FaxManScrubber!");
-               System.Diagnostics.Process prs = new System.Diagnostics.Process();
-               prs.StartInfo.FileName = AppParams.AppDir + "FaxManScrubber.exe";
-               // The scrubber is started and not awaited, so this thread ends while the scrubber
-               // keeps running.
-               prs.Start();       
+               using (System.Diagnostics.Process prs = new System.Diagnostics.Process())
+               {
+                   prs.StartInfo.FileName = AppParams.AppDir + "FaxManScrubber.exe";
+                   // The scrubber is started and not awaited, so this thread ends while the
+                   // scrubber keeps running; disposing the process object releases only its handle.
+                   prs.Start();
+               }
                
 
             }
@@ -271,9 +277,11 @@ namespace GalraNo.Faxing.FaxInterface
 
                 FaxJobScheduler.Instance().EVStopThreads.Set();
 
-                m_sendingThread.Join(2500);
+                if (m_sendingThread != null)
+                    m_sendingThread.Join(2500);
 
-                m_updatingThread.Join(2000);
+                if (m_updatingThread != null)
+                    m_updatingThread.Join(2000);
             }
             catch (Exception ex)
             {

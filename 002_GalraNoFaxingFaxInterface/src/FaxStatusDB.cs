@@ -11,6 +11,7 @@ namespace GalraNo.Faxing.FaxInterface
 		#region Data Members
 
 		private static FaxStatusDB m_dsStatusDB = null;
+		private static readonly object m_instanceLock = new object();
 		private static string _sFileName = string.Empty;
 		private object m_lockObject = new object();
 
@@ -31,13 +32,15 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			get
 			{
-				// This lazy creation has no lock, so two threads on first access could each build
-				// their own instance.
-				if ( m_dsStatusDB == null)
+				// The lazy creation is locked, so threads on first access share one instance.
+				lock (m_instanceLock)
 				{
-					m_dsStatusDB = new FaxStatusDB();
+					if ( m_dsStatusDB == null)
+					{
+						m_dsStatusDB = new FaxStatusDB();
+					}
+					return m_dsStatusDB;
 				}
-				return m_dsStatusDB;
 			}
 		}
 
@@ -98,25 +101,28 @@ namespace GalraNo.Faxing.FaxInterface
 		// Saves the table into the file
 		public void SaveData()
 		{
-			if(_sFileName != string.Empty)
+			// SaveData takes the same lock as the save methods below, so it cannot overlap with them.
+			lock (m_lockObject)
 			{
-        // SaveData takes no lock, unlike the save methods below, so a call can overlap with them.
-        using(FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+				if(_sFileName != string.Empty)
 				{
-					if ( fsFile != null)
+					using(FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
 					{
-						GetDataSet().WriteXml(fsFile);
-						fsFile.Close();
-					}
-					else
-					{
-						throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+						if ( fsFile != null)
+						{
+							GetDataSet().WriteXml(fsFile);
+							fsFile.Close();
+						}
+						else
+						{
+							throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+						}
 					}
 				}
-			}
-			else
-			{
-				throw new InvalidOperationException( "The file name is blank");
+				else
+				{
+					throw new InvalidOperationException( "The file name is blank");
+				}
 			}
 		}
 
@@ -214,9 +220,12 @@ namespace GalraNo.Faxing.FaxInterface
 								if ( fmiRows == null)
 									fmiRows = curRow.Table;
 
-								// A row with an empty or unparseable SentTime throws here and
-								// stops the whole batch.
-								DateTime rowDate  = DateTime.Parse( curRow["SentTime"].ToString()).Date;
+								// A row with an empty or unparseable SentTime has no date to compare,
+								// so it is kept and the batch goes on.
+								DateTime rowDate;
+								if (!DateTime.TryParse( curRow["SentTime"].ToString(), out rowDate))
+									continue;
+								rowDate = rowDate.Date;
 
 								// The comparison is by date only and is inclusive, so rows sent on
 								// lastDateToDelete itself are removed too.

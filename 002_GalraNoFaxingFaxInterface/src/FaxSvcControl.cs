@@ -40,6 +40,12 @@ namespace GalraNo.Faxing.FaxInterface
             bool bRes = false;
             try
             {
+                // A service that is still stopping is waited for, then started.
+                _svcCtrl.Refresh();
+                if (_svcCtrl.Status == ServiceControllerStatus.StopPending)
+                {
+                    _svcCtrl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(300000000L));
+                }
                 if (IsStopped)
                 {
                     _svcCtrl.Start();
@@ -107,6 +113,8 @@ namespace GalraNo.Faxing.FaxInterface
         {
             get
             {
+                // Refresh reads the current state; Status alone keeps the first value it read.
+                _svcCtrl.Refresh();
                 return _svcCtrl.Status == ServiceControllerStatus.Running;
             }
         }
@@ -115,6 +123,7 @@ namespace GalraNo.Faxing.FaxInterface
         {
             get
             {
+                _svcCtrl.Refresh();
                 return _svcCtrl.Status == ServiceControllerStatus.Stopped;
             }
         }
@@ -152,9 +161,11 @@ namespace GalraNo.Faxing.FaxInterface
 
             try
             {
-                RegistryKey SvcStartKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + _SvcName);
-                Object SvcStartKeyValue = SvcStartKey.GetValue("Start");
-                ssm = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), SvcStartKeyValue.ToString());
+                using (RegistryKey SvcStartKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + _SvcName))
+                {
+                    Object SvcStartKeyValue = SvcStartKey.GetValue("Start");
+                    ssm = (ServiceStartMode)Enum.Parse(typeof(ServiceStartMode), SvcStartKeyValue.ToString());
+                }
             }
             catch
             {

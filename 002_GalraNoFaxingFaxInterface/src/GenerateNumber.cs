@@ -12,16 +12,16 @@ namespace GalraNo.Faxing.FaxInterface
         public static int GenerateNumericIDValue()
         {
             // Guarantee uniqueness of IDs
-            DateTime d2006 = new DateTime(2006, 1, 1, 0, 0, 0, 0);
+            DateTime d2006 = new DateTime(2006, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc);
             long lVal = 0;
 
             // Spins until the clock moves past the last value handed out, so two calls in the same
             // second block for up to a second.
             do
             {
-                TimeSpan diff = DateTime.Now.Subtract(d2006);
+                TimeSpan diff = DateTime.UtcNow.Subtract(d2006);
                 // There are 10,000,000 ticks in a second, so this counts whole seconds since 1 Jan
-                // 2006, local time.
+                // 2006, in UTC, which does not move back when daylight saving time ends.
                 lVal = diff.Ticks / 10000000; // Seconds Since 2006
             } while (MostRecentValue >= lVal);
             // MostRecentValue is not locked, so two threads can get the same value.

@@ -16,6 +16,7 @@ namespace GalraNo.Faxing.FaxInterface
 		private static string _sFileName = String.Empty;
 		
 		private static InboundFaxDB m_dsInboundFaxDB = null;
+		private static readonly object m_instanceLock = new object();
 		
 		private object m_lockObject = new object();
 		
@@ -25,19 +26,21 @@ namespace GalraNo.Faxing.FaxInterface
 		
 		#region static Members
 		/// <summary>
-		/// Lazy creation without a lock, so two threads that both see null can each construct an
-		/// instance.
+		/// Lazy creation under a lock, so two threads that both see null share one instance.
 		/// </summary>
 		public static InboundFaxDB Instance
 		{
 			get
 			{
-				if( m_dsInboundFaxDB == null )
+				lock( m_instanceLock )
 				{
-					m_dsInboundFaxDB = new InboundFaxDB();
+					if( m_dsInboundFaxDB == null )
+					{
+						m_dsInboundFaxDB = new InboundFaxDB();
+					}
+					
+					return m_dsInboundFaxDB;
 				}
-				
-				return m_dsInboundFaxDB;
 			}
 		}
 

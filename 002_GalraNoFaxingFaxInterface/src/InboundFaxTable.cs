@@ -74,7 +74,7 @@ namespace GalraNo.Faxing.FaxInterface
 				dr["PortNumber"] = inboundFax.PortNumber;
 				dr["SenderId"] = inboundFax.SenderId;
 				dr["ReceivedDateTime"] = inboundFax.ReceivedDateTime;
-				dr["ProcessedDateTime"] = inboundFax.ReceivedDateTime; // No access to this field so we set it to the old extension value
+				dr["ProcessedDateTime"] = inboundFax.ProcessedDateTime;
 				dr["Duration"] = inboundFax.Duration;
 				dr["NumberOfPages"] = inboundFax.NumberOfPages;
 				dr["Status"] = inboundFax.Status.ToString();
@@ -98,7 +98,7 @@ namespace GalraNo.Faxing.FaxInterface
 		/// </summary>
 		public void UpdateRow( DataRow newRow )
 		{
-			DataRow dr = this.GetRow( newRow["FaxId"].ToString() );
+			DataRow dr = this.GetRow( new Guid( newRow["FaxId"].ToString() ) );
 
 			if( dr != null )
 			{

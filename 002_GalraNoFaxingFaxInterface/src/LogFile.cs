@@ -14,9 +14,10 @@ namespace GalraNo.Faxing.FaxInterface
     public class LogFile : IDisposable
     {
         /// <summary>
-        /// A lazy singleton whose null check is not locked, like CoverPageOverrideDB.Instance.
+        /// A lazy singleton whose null check is locked, like CoverPageOverrideDB.Instance.
         /// </summary>
         private static LogFile _logFile = null;
+        private static readonly object _instanceLock = new object();
         private string _logFileName;
         private static string prefix = "NgFaxMachine-Trace-";
         private LogLevel m_logLevel;
@@ -33,11 +34,14 @@ namespace GalraNo.Faxing.FaxInterface
 
         public static LogFile Instance()
         {
-            if (_logFile == null)
+            lock (_instanceLock)
             {
-                _logFile = new LogFile();
+                if (_logFile == null)
+                {
+                    _logFile = new LogFile();
+                }
+                return _logFile;
             }
-            return _logFile;
         }
 
         public void BeginNewLoggingSession()
@@ -92,9 +96,8 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 FileInfo fileInfo = new FileInfo(_logFileName);
                 // LogFileSize is counted in thousands of bytes; 500 means a rotation above 500000
-                // bytes. FileInfo.Length throws when the file is missing, so the first line goes
-                // to DumpCore until something creates the file.
-                if (fileInfo.Length > ServerParams.LogFileSize * 1000)
+                // bytes. A missing file is not rotated; the append below creates it.
+                if (fileInfo.Exists && fileInfo.Length > ServerParams.LogFileSize * 1000)
                 {
                     // The size check runs before the lock, so two threads can both see an
                     // oversized file and each archive a file.
@@ -104,8 +107,14 @@ namespace GalraNo.Faxing.FaxInterface
                 lock (this)
                 {
                     StreamWriter logfile = new StreamWriter(_logFileName, true);
-                    logfile.WriteLine(LinePrefix(info) + line);
-                    logfile.Close();
+                    try
+                    {
+                        logfile.WriteLine(LinePrefix(info) + line);
+                    }
+                    finally
+                    {
+                        logfile.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -126,7 +135,7 @@ namespace GalraNo.Faxing.FaxInterface
             try
             {
                 FileInfo fileInfo = new FileInfo(_logFileName);
-                if (fileInfo.Length > ServerParams.LogFileSize * 1000)
+                if (fileInfo.Exists && fileInfo.Length > ServerParams.LogFileSize * 1000)
                 {
                     StartNewLogFile();
                 }
@@ -134,11 +143,17 @@ namespace GalraNo.Faxing.FaxInterface
                 lock (this)
                 {
                     StreamWriter logfile = new StreamWriter(_logFileName, true);
-                    foreach (string line in saryLines)
+                    try
                     {
-                        logfile.WriteLine(LinePrefix(info) + line);
+                        foreach (string line in saryLines)
+                        {
+                            logfile.WriteLine(LinePrefix(info) + line);
+                        }
                     }
-                    logfile.Close();
+                    finally
+                    {
+                        logfile.Close();
+                    }
                 }
             }
             catch (Exception ex)
@@ -181,15 +196,18 @@ namespace GalraNo.Faxing.FaxInterface
                 string filePath = FaxUtils.MakeDirPath(Path.GetDirectoryName(logFile));
 
                 int nCount = 0;
-                // Every file in the log folder must be named prefix + number; any other file, or a
-                // shorter name, makes Substring or int.Parse throw, and the archive fails.
+                // Only files named prefix + number count; any other file in the log folder is
+                // skipped.
                 foreach (string sFile in Directory.GetFiles(filePath))
                 {
                     // Calculate the max number for the new log file name
                     string sNameWithoutExtension = Path.GetFileNameWithoutExtension(sFile);
-                    string sNumber = sNameWithoutExtension.Substring(prefix.Length);
-
-                    nCount = Math.Max(nCount, int.Parse(sNumber));
+                    int nNumber;
+                    if (sNameWithoutExtension.StartsWith(prefix) &&
+                        int.TryParse(sNameWithoutExtension.Substring(prefix.Length), out nNumber))
+                    {
+                        nCount = Math.Max(nCount, nNumber);
+                    }
                 }
 
                 nCount = nCount + 1; // issue with rollover on 4 positions

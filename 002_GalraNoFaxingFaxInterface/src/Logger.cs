@@ -67,8 +67,8 @@ namespace GalraNo.Faxing.FaxInterface
 
                 foreach (object item in args)
                 {
-                    // A null item in args would throw here and hide the original exception.
-                    Trace.WriteLine("###### item : ###### " + item.ToString());
+                    // A null item is written as empty, so the original exception is still rethrown.
+                    Trace.WriteLine("###### item : ###### " + item);
                 }
 
                 Trace.WriteLine("StackTrace : " + ex.StackTrace);

@@ -35,6 +35,8 @@ namespace GalraNo.Faxing.FaxInterface
 					{
 						NgDiags.Debug(MethodInfo.GetCurrentMethod(), "Machine not ready!");
 						MachineManager.Instance().RelinquishMachine(_machine);
+						// Already back in the pool, so Dispose must not return it again.
+						_machine = null;
 					}
 				}
 				return bRetVal;

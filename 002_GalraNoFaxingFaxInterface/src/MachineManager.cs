@@ -177,8 +177,8 @@ namespace GalraNo.Faxing.FaxInterface
 
 		/// <summary>
 		/// FaxMachine construction starts a process and can block for up to 45 s, all while holding
-		/// the queue lock. Only InvalidOperationException is caught; the generic Exception thrown
-		/// on a start timeout propagates.
+		/// the queue lock. A machine that fails to start, a start timeout included, is logged and
+		/// its port given back, so the rest of the pool is still built.
 		/// </summary>
 		public void AddMachine(int index)
 		{
@@ -187,20 +187,23 @@ namespace GalraNo.Faxing.FaxInterface
 				return;
 			}
 
+			int port = 0;
 			try
 			{
 				FaxMachine m;
 				lock(_machineQueue.SyncRoot)
 				{
-					m = new FaxMachine(index, GetNextAvailPort());
+					port = GetNextAvailPort();
+					m = new FaxMachine(index, port);
 					Logger.Internal(MethodInfo.GetCurrentMethod(), "Machine #{0} port:{1} PID:{2} is NOW running...",
 						m.Index, m.Port, m.PID);
 					_machineQueue.Enqueue(m);
 				}
 
 			}
-			catch (InvalidOperationException e)
+			catch (Exception e)
 			{
+				ReleasePort(port);
 				FaxErrors.PublishException(e, MethodInfo.GetCurrentMethod());
 			}
 		}

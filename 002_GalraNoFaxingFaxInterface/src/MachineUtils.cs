@@ -47,18 +47,18 @@ namespace GalraNo.Faxing.FaxInterface
                     NgDiags.Debug(MethodBase.GetCurrentMethod(), "Document[{0}]={1}", i, item.Documents[i]);
                     string fileToConvert = item.Documents[i];
                     string outFile;
+                    int documentPages;
                     switch (Path.GetExtension(fileToConvert).ToLower())
                     {
                         // PDF and TIFF inputs pass through unconverted and count as one page
                         // regardless of their real length.
                         case ".pdf":
                             item.Documents[i] = fileToConvert;
-                            // numberOfPages is overwritten per document, so with several documents
-                            // only the last one's count is returned.
-                            numberOfPages = 1;
+                            // numberOfPages adds up the pages of every document.
+                            numberOfPages += 1;
                             break;
                         case ".tif":
-                            numberOfPages = 1;
+                            numberOfPages += 1;
                             break;
                         case ".rtf":
                         case ".word":
@@ -66,7 +66,9 @@ namespace GalraNo.Faxing.FaxInterface
                         case ".doc":
                         case ".docx":
                             outFile = string.Empty;
-                            outFile = ConvertToPDF(fileToConvert, Aspose.Words.LoadFormat.Doc, out numberOfPages);
+                            // The format is detected from the content: RTF, DOCX or binary Word.
+                            outFile = ConvertToPDF(fileToConvert, Aspose.Words.LoadFormat.Auto, out documentPages);
+                            numberOfPages += documentPages;
                             NgDiags.Debug(MethodBase.GetCurrentMethod(), "Conversion succeded");
                             FaxUtils.VerifySharedFile(outFile);
                             item.Documents[i] = outFile;
@@ -89,7 +91,8 @@ namespace GalraNo.Faxing.FaxInterface
                                     File.Move(fileToConvert, loadedFileName);
                                 }
                                 fileToConvert = loadedFileName;
-                                outFile = ConvertToPDF(fileToConvert, Aspose.Words.LoadFormat.Rtf, out numberOfPages);
+                                outFile = ConvertToPDF(fileToConvert, Aspose.Words.LoadFormat.Rtf, out documentPages);
+                                numberOfPages += documentPages;
                                 FaxUtils.VerifySharedFile(outFile);
                                 NgDiags.Debug(MethodBase.GetCurrentMethod(), "Conversion succeded");
                                 item.Documents[i] = outFile;
@@ -106,7 +109,8 @@ namespace GalraNo.Faxing.FaxInterface
                             File.Delete(crystalPDF);
 
                             NgDiags.Debug(MethodBase.GetCurrentMethod(), "Converting from .RPT to .PDF");
-                            CryServStatic.ConvertToPDF(fileToConvert, crystalPDF, out numberOfPages);
+                            CryServStatic.ConvertToPDF(fileToConvert, crystalPDF, out documentPages);
+                            numberOfPages += documentPages;
                             NgDiags.Debug(MethodBase.GetCurrentMethod(), "Conversion succeded");
                             item.Documents[i] = crystalPDF;
                             break;
@@ -184,8 +188,10 @@ namespace GalraNo.Faxing.FaxInterface
                     s.PageSetup.PageWidth = 8.5 * 72;
                 }
             }
+            // Aspose.Pdf binds the document's Aspose.Pdf XML form, read from the start of the stream.
             MemoryStream docStream = new MemoryStream();
-            doc.Save(docStream, Aspose.Words.SaveFormat.Pdf);
+            doc.Save(docStream, Aspose.Words.SaveFormat.AsposePdf);
+            docStream.Position = 0;
 
             Aspose.Pdf.Pdf pdf = new Aspose.Pdf.Pdf();
             pdf.BindXML(docStream, null);
@@ -203,11 +209,16 @@ namespace GalraNo.Faxing.FaxInterface
             // PDF of that name is overwritten.
             result = fileName.Replace(Path.GetExtension(fileName), ".PDF");
             FileStream strm = new FileStream(result, FileMode.Create);
-            pdf.Save(strm);
-            numberOfPages = pdf.PageCount;
-
-            strm.Close();
-            strm.Dispose();
+            try
+            {
+                pdf.Save(strm);
+                numberOfPages = pdf.PageCount;
+            }
+            finally
+            {
+                strm.Close();
+                strm.Dispose();
+            }
 
             docStream.Close();
             docStream.Dispose();
@@ -219,8 +230,8 @@ namespace GalraNo.Faxing.FaxInterface
         {
             string result = string.Empty;
 
-            // Cover pages are always loaded as Word .doc, whatever their extension.
-            Aspose.Words.Document doc = new Aspose.Words.Document(fileName, Aspose.Words.LoadFormat.Doc, string.Empty);
+            // The cover page format is detected from its content, whatever its extension.
+            Aspose.Words.Document doc = new Aspose.Words.Document(fileName, Aspose.Words.LoadFormat.Auto, string.Empty);
 
             System.Collections.ArrayList mergeFieldNames = new System.Collections.ArrayList(doc.MailMerge.GetFieldNames());
             string[] mappedMergeFields = doc.MailMerge.MappedDataFields;
@@ -230,8 +241,10 @@ namespace GalraNo.Faxing.FaxInterface
             UpdateDates(doc);
             mappedMergeFields = doc.MailMerge.MappedDataFields;
 
+            // Aspose.Pdf binds the document's Aspose.Pdf XML form, read from the start of the stream.
             MemoryStream docStream = new MemoryStream();
-            doc.Save(docStream, Aspose.Words.SaveFormat.Pdf);
+            doc.Save(docStream, Aspose.Words.SaveFormat.AsposePdf);
+            docStream.Position = 0;
 
             Aspose.Pdf.Pdf pdf = new Aspose.Pdf.Pdf();
             pdf.BindXML(docStream, null);
@@ -246,10 +259,15 @@ namespace GalraNo.Faxing.FaxInterface
             // documents of the same job.
             result = item.FaxQueueFolder + "\\" + item.NgFaxId + ".Cover.PDF";
             FileStream strm = new FileStream(result, FileMode.Create);
-            pdf.Save(strm);
-
-            strm.Close();
-            strm.Dispose();
+            try
+            {
+                pdf.Save(strm);
+            }
+            finally
+            {
+                strm.Close();
+                strm.Dispose();
+            }
 
             docStream.Close();
             docStream.Dispose();
@@ -304,13 +322,18 @@ namespace GalraNo.Faxing.FaxInterface
                     // e.g. "h:mm am/pm" becomes "h:mm tt".
                     string format = dateFormat.Groups["dateformat"].Value.Replace("am/pm", "tt"); //custom date format to account for "am/pm" patten
                     string value = DateTime.Now.ToString(format, System.Globalization.CultureInfo.CurrentCulture);
-                    dateFieldList.Add(value);
 
 
-                    //Store all nodes between 'Separator' and 'End' in a list
+                    //Store the runs between 'Separator' and 'End' in a list, each with its new text: the
+                    //first run of the field shows the date and the others are emptied
                     while (curNode.NodeType != Aspose.Words.NodeType.FieldEnd)
                     {
-                        dateContentList.Add(curNode);
+                        if (curNode.NodeType == Aspose.Words.NodeType.Run)
+                        {
+                            dateContentList.Add(curNode);
+                            dateFieldList.Add(value);
+                            value = string.Empty;
+                        }
                         curNode = curNode.NextSibling;
                     }
                 }

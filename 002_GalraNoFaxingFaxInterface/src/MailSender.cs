@@ -36,8 +36,8 @@ public class MailSender
                 fax.FMIFileInfo.FromName,
                 fax.FMIFileInfo.ToName);
             StringWriter body = new StringWriter();
-            // Body lines end in a bare line feed, while the SMTP commands written through the
-            // stream writer end in CR LF.
+            // Body lines end in a bare line feed here; SendText ends every line of the message in
+            // CR LF.
             body.NewLine = "\n";
             body.WriteLine("\nThe following fax --");
             body.WriteLine("From:       {0}", fax.FMIFileInfo.FromName);
@@ -117,13 +117,14 @@ public class MailSender
             message.WriteLine("Subject: " + subject);
             message.WriteLine("To: " + toAddr);
             message.WriteLine("From: " + fromAddr);
-            // The "zz00" format turns an offset of -5 hours into "-0500"; offsets with minutes,
-            // such as +5:30, come out as "+0500".
-            message.WriteLine("Date: " + DateTime.Now.ToString("ddd, d MMM yyyy H:m:s zz00"));
+            // An RFC 5322 date with English names and two-digit time fields; the "zzz" offset,
+            // such as "+05:30", loses its colon and becomes "+0530".
+            string date = DateTime.Now.ToString("ddd, d MMM yyyy HH:mm:ss zzz", System.Globalization.DateTimeFormatInfo.InvariantInfo);
+            message.WriteLine("Date: " + date.Remove(date.Length - 3, 1));
             message.WriteLine("Content-Type: text/plain");
             message.WriteLine("X-Mailer: GalraNo FaxManager(http://www.faxvendor.example/)");
             message.WriteLine();
-            message.WriteLine(body);
+            message.WriteLine(body.Replace("\r\n", "\n").Replace("\n", "\r\n"));
             // The whole message is built in memory before the connection handshake, so a failed
             // handshake leaves nothing half written to the server.
             message.Flush();
@@ -173,9 +174,9 @@ public class MailSender
             {
                 throw new Exception("data command not accepted. code= " + ret);
             }
-            // The message is sent as is. A body line that starts with a dot, or consists of a
-            // single dot, is not escaped and can end the DATA section early.
-            stdOut.WriteLine(message);
+            // A line that starts with a dot gets a second dot, so that a line holding a single dot
+            // does not end the DATA section early; the server takes the extra dot off.
+            stdOut.WriteLine(message.ToString().Replace("\r\n.", "\r\n.."));
             stdOut.Flush();
             // A line holding only "." ends the DATA section; its 250 reply means the server
             // accepted the mail.

@@ -6,12 +6,13 @@ namespace GalraNo.Faxing.FaxInterface
 {
 	/// <summary>
 	/// Singleton that keeps modem status in the XML file named by Filename. Instance is created on
-	/// first use without locking.
+	/// first use under a lock.
 	/// </summary>
 	public class ModemStatusDB : ModemStatusTable
 	{
 		private static string _sFileName = string.Empty;
 		private static ModemStatusDB m_dsModemStatusDB = null;
+		private static readonly object m_instanceLock = new object();
 
 		private object m_lockObject = new object();
 
@@ -23,11 +24,14 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			get 
 			{
-				if (m_dsModemStatusDB == null)
+				lock (m_instanceLock)
 				{
-					m_dsModemStatusDB = new ModemStatusDB();
+					if (m_dsModemStatusDB == null)
+					{
+						m_dsModemStatusDB = new ModemStatusDB();
+					}
+					return m_dsModemStatusDB;
 				}
-				return m_dsModemStatusDB;
 			}
 		}
 
@@ -39,66 +43,71 @@ namespace GalraNo.Faxing.FaxInterface
 
 		public void LoadData()
 		{
-			// Always clear the rows in memory before getting the rows from file.
-			ClearData();
-
-			// A missing file is created from the empty data set.
-			if(File.Exists(_sFileName))
+			lock(m_lockObject)
 			{
-				using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+				// Always clear the rows in memory before getting the rows from file.
+				ClearData();
+
+				// A missing file is created from the empty data set.
+				if(File.Exists(_sFileName))
 				{
-					if (fs != null)
+					using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
 					{
-						try
+						if (fs != null)
 						{
-							GetDataSet().ReadXml(fs);
-							fs.Close();
+							try
+							{
+								GetDataSet().ReadXml(fs);
+								fs.Close();
+							}
+							catch(XmlException)
+							{
+								fs.Close();
+								GetDataSet().WriteXml(_sFileName);
+							}
 						}
-						catch(XmlException)
+						else
 						{
-							fs.Close();
-							GetDataSet().WriteXml(_sFileName);
+							throw new NullReferenceException("WaitForSharedFileRead timed out for file " + _sFileName);
 						}
-					}
-					else
-					{
-						throw new NullReferenceException("WaitForSharedFileRead timed out for file " + _sFileName);
 					}
 				}
-			}
-			else
-			{
-				GetDataSet().WriteXml(_sFileName);
+				else
+				{
+					GetDataSet().WriteXml(_sFileName);
+				}
 			}
 		}
 	
 		public void SaveData()
 		{
-			if(_sFileName != string.Empty)
+			lock(m_lockObject)
 			{
-				using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+				if(_sFileName != string.Empty)
 				{
-					if (fs != null)
+					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
 					{
-						GetDataSet().WriteXml(fs);
-						fs.Close();
-					}
-					else
-					{
-						throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+						if (fs != null)
+						{
+							GetDataSet().WriteXml(fs);
+							fs.Close();
+						}
+						else
+						{
+							throw new NullReferenceException("WaitForSharedFileWrite time dout for file " + _sFileName);
+						}
 					}
 				}
-			}
-			else 
-			{
-				throw new InvalidOperationException("The file name is blank");
+				else 
+				{
+					throw new InvalidOperationException("The file name is blank");
+				}
 			}
 		}
 
 		/// <summary>
-		/// Holds the same lock as UpdateAndSave and SyncUpdate. LoadData and SaveData do not take
-		/// it. The row is removed only after the file is opened, so a timeout leaves memory
-		/// unchanged.
+		/// Holds the same lock as UpdateAndSave, SyncUpdate, LoadData and SaveData. The row is
+		/// removed only after the file is opened, so a timeout leaves memory unchanged.
 		/// </summary>
 		public void DeleteRecordAndSave(int portNumber)
 		{

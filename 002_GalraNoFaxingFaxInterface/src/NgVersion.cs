@@ -88,9 +88,8 @@ namespace GalraNo.Faxing.FaxInterface
                 if (sdt.Count > 0)
                 {
                     string sLatestVersion = ((NGValue)sdt[0]["db_schema"]).GetString();
-                    // The unescaped '.' matches any character, so "3x1" also matches. Only the
-                    // first two single digits are kept, so "10.2" gives "0.2".
-                    Regex rx = new Regex(@"\d.\d");
+                    // Major and minor are whole numbers joined by a dot, so "10.2" gives "10.2".
+                    Regex rx = new Regex(@"\d+\.\d+");
                     Match m = rx.Match(sLatestVersion);
 
                     if (m.Success && m.Groups.Count > 0)
@@ -117,7 +116,7 @@ namespace GalraNo.Faxing.FaxInterface
                 if (sdt.Count > 0)
                 {
                     string sLatestVersion = ((NGValue)sdt[0]["version"]).GetString();
-                    Regex rx = new Regex(@"\d.\d");
+                    Regex rx = new Regex(@"\d+\.\d+");
                     Match m = rx.Match(sLatestVersion);
 
                     if (m.Success && m.Groups.Count > 0)

@@ -122,8 +122,8 @@ namespace GalraNo.Faxing.FaxInterface
 			// are read separately below.
 			if(odbcDataSourceKey != null)		// check to see if Data Source key opened successfully
 			{
-				// Determine the name of the driver DLL used for the DSN
-				driverDLL = odbcDataSourceKey.GetValue(dsnName).ToString();
+				// Determine the name of the driver DLL used for the DSN; null when the DSN has no entry
+				driverDLL = odbcDataSourceKey.GetValue(dsnName) as string;
                 
 				odbcDataSourceKey.Close();
 			}
@@ -196,8 +196,15 @@ namespace GalraNo.Faxing.FaxInterface
 				}
 
 				if (!subKeyName.Equals( string.Empty ) )
+				{
+					// Each key opened on the way is closed once its subkey is open.
+					RegistryKey parentKey = rtnKey;
 					rtnKey = rtnKey.OpenSubKey(subKeyName, writable );
-			} while (indexFound != -1);
+					if (parentKey != baseKey)
+						parentKey.Close();
+				}
+				// A missing key on the way ends the walk with null.
+			} while (indexFound != -1 && rtnKey != null);
 
 			return rtnKey;
 		}

@@ -31,13 +31,13 @@ namespace GalraNo.Faxing.FaxInterface
 		}
 
 		/// <summary>
-		/// An empty value is treated as unset, and the default is written back into the config. For
-		/// example, a blank Account stores the encrypted form of 0.
+		/// An empty or missing value is treated as unset, and the default is written back into the
+		/// config. For example, a blank Account stores the encrypted form of 0.
 		/// </summary>
 		private ProtusParams(bool getOnly)
 		{
 			m_cfgFile = new AppConfigFile(AppParams.AppDir+ServerParams.AppConfigName, "protusSettings");
-			if (m_cfgFile[ACCOUNT] != string.Empty)
+			if (!string.IsNullOrEmpty(m_cfgFile[ACCOUNT]))
 			{
 				// Account must decrypt to an integer, or Int32.Parse throws.
 				m_usrId = Int32.Parse(CryptoUtil.DecryptAccount(m_cfgFile[ACCOUNT]));
@@ -47,7 +47,7 @@ namespace GalraNo.Faxing.FaxInterface
 				m_cfgFile[ACCOUNT] = CryptoUtil.EncryptAccount(m_usrId.ToString());
 			}
 
-			if (m_cfgFile[PASSWORD] != string.Empty)
+			if (!string.IsNullOrEmpty(m_cfgFile[PASSWORD]))
 			{
 				m_usrPwd = CryptoUtil.DecryptAccount(m_cfgFile[PASSWORD]);
 			}
@@ -56,7 +56,7 @@ namespace GalraNo.Faxing.FaxInterface
 				m_cfgFile[PASSWORD] = CryptoUtil.EncryptAccount(m_usrPwd);
 			}
 
-			if (m_cfgFile[MSG_URL] != string.Empty)
+			if (!string.IsNullOrEmpty(m_cfgFile[MSG_URL]))
 			{
 				m_messagingURL = m_cfgFile[MSG_URL];
 			}
@@ -65,7 +65,7 @@ namespace GalraNo.Faxing.FaxInterface
 				m_cfgFile[MSG_URL] = m_messagingURL;
 			}
 
-			if (m_cfgFile[RPT_URL] != string.Empty)
+			if (!string.IsNullOrEmpty(m_cfgFile[RPT_URL]))
 			{
 				m_reportingURL = m_cfgFile[RPT_URL];
 			}

@@ -80,40 +80,46 @@ namespace GalraNo.Faxing.FaxInterface
     internal static void EncryptFile(string fileLocation, string fileDestination, string password)
     {
       RijndaelManaged RijndaelCipher = new RijndaelManaged();
-      FileStream fsInput = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
-      FileStream fsEncrypted = new FileStream(fileDestination, FileMode.Create, FileAccess.Write);
-      byte[] Salt = Encoding.ASCII.GetBytes(password.Length.ToString());
-      PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(password, Salt);
-      ICryptoTransform Encryptor = RijndaelCipher.CreateEncryptor(SecretKey.GetBytes(32), SecretKey.GetBytes(16));
-      CryptoStream cryptostream = new CryptoStream(fsEncrypted, Encryptor, CryptoStreamMode.Write);
-      int data;
-      while ((data = fsInput.ReadByte()) != -1)
+      // The files are closed even when opening the destination or encrypting fails.
+      using (FileStream fsInput = new FileStream(fileLocation, FileMode.Open, FileAccess.Read))
+      using (FileStream fsEncrypted = new FileStream(fileDestination, FileMode.Create, FileAccess.Write))
       {
-        cryptostream.WriteByte((byte)data);
+        byte[] Salt = Encoding.ASCII.GetBytes(password.Length.ToString());
+        PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(password, Salt);
+        ICryptoTransform Encryptor = RijndaelCipher.CreateEncryptor(SecretKey.GetBytes(32), SecretKey.GetBytes(16));
+        CryptoStream cryptostream = new CryptoStream(fsEncrypted, Encryptor, CryptoStreamMode.Write);
+        int data;
+        while ((data = fsInput.ReadByte()) != -1)
+        {
+          cryptostream.WriteByte((byte)data);
+        }
+        cryptostream.Close();
+        fsInput.Close();
+        fsEncrypted.Close();
       }
-      cryptostream.Close();
-      fsInput.Close();
-      fsEncrypted.Close();
       RijndaelCipher.Clear();
     }
 
     internal static void DecryptFile(string fileLocation, string fileDestination, string password)
     {
       RijndaelManaged RijndaelCipher = new RijndaelManaged();
-      FileStream fsInput = new FileStream(fileLocation, FileMode.Open, FileAccess.Read);
-      FileStream fsDecrypted = new FileStream(fileDestination, FileMode.Create, FileAccess.Write);
-      byte[] Salt = Encoding.ASCII.GetBytes(password.Length.ToString());
-      PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(password, Salt);
-      ICryptoTransform Decryptor = RijndaelCipher.CreateDecryptor(SecretKey.GetBytes(32), SecretKey.GetBytes(16));
-      CryptoStream cryptostream = new CryptoStream(fsInput, Decryptor, CryptoStreamMode.Read);
-      int data;
-      while ((data = cryptostream.ReadByte()) != -1)
+      // The files are closed even when decrypting fails, for example on a wrong password.
+      using (FileStream fsInput = new FileStream(fileLocation, FileMode.Open, FileAccess.Read))
+      using (FileStream fsDecrypted = new FileStream(fileDestination, FileMode.Create, FileAccess.Write))
       {
-        fsDecrypted.WriteByte((byte)data);
+        byte[] Salt = Encoding.ASCII.GetBytes(password.Length.ToString());
+        PasswordDeriveBytes SecretKey = new PasswordDeriveBytes(password, Salt);
+        ICryptoTransform Decryptor = RijndaelCipher.CreateDecryptor(SecretKey.GetBytes(32), SecretKey.GetBytes(16));
+        CryptoStream cryptostream = new CryptoStream(fsInput, Decryptor, CryptoStreamMode.Read);
+        int data;
+        while ((data = cryptostream.ReadByte()) != -1)
+        {
+          fsDecrypted.WriteByte((byte)data);
+        }
+        cryptostream.Close();
+        fsInput.Close();
+        fsDecrypted.Close();
       }
-      cryptostream.Close();
-      fsInput.Close();
-      fsDecrypted.Close();
       RijndaelCipher.Clear();
     }
   }

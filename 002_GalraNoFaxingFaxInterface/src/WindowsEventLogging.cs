@@ -30,7 +30,7 @@ namespace GalraNo.Faxing.FaxInterface
                     // 16384 KB is a 16 MB log cap.
                     _logInstance.MaximumKilobytes = 16384; // 1024 * 16
                     // Once the log is full, entries older than 15 days may be overwritten.
-                    _logInstance.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 15);    // retention.
+                    _logInstance.ModifyOverflowPolicy(OverflowAction.OverwriteOlder, 15);    // retention.
                 }
                 catch (NotSupportedException)
                 {

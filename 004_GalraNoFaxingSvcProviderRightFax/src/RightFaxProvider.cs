@@ -28,6 +28,7 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 		{
 			try
 			{
+				NgDiags.EnterScope(MethodInfo.GetCurrentMethod());
 				Trigger_FaxProviderEvent("preparing document ... " + item.NgFaxId);
 
 				// Prepare the fax documents accordingly

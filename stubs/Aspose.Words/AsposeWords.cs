@@ -1,21 +1,25 @@
 // Stand-in for Aspose.Words, whose package needs a paid licence key. Document reads RTF (text,
 // paragraphs, page breaks, page setup, and \field groups: MERGEFIELD, DATE and TIME become
-// FieldStart, code Runs, FieldSeparator, result Runs and FieldEnd nodes) or plain text, fills
-// merge fields (MailMerge.Execute) and saves its text as PDF. License.SetLicense refuses, as the
-// real library does without its licence file.
+// FieldStart, code Runs, FieldSeparator, result Runs (one per group of the result) and FieldEnd
+// nodes) or plain text; a file whose content is not in the given load format is refused, and
+// binary Word and DOCX files are not read here. It fills merge fields (MailMerge.Execute) and
+// saves its text in the Aspose.Pdf XML form (a Section per page, a Text with a Segment per line)
+// that the Aspose.Pdf stand-in binds. License.SetLicense refuses, as the real library does without
+// its licence file.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Xml.Linq;
 using Aspose.Words.Fields;
-using Stubs.Pdf;
 
 namespace Aspose.Words
 {
 	public enum LoadFormat { Auto, Doc, Docx, Rtf, Text }
 
-	public enum SaveFormat { Doc, Docx, Rtf, Pdf }
+	public enum SaveFormat { Doc, Docx, Rtf, Pdf, AsposePdf }
 
 	public enum NodeType { Any, Document, Section, Paragraph, Run, FieldStart, FieldSeparator, FieldEnd }
 
@@ -138,7 +142,18 @@ namespace Aspose.Words
 		public Document(string fileName, LoadFormat loadFormat, string password)
 		{
 			string text = File.ReadAllText(fileName, Encoding.GetEncoding(1252));
-			if (text.TrimStart().StartsWith(@"{\rtf"))
+			LoadFormat content = text.TrimStart().StartsWith(@"{\rtf") ? LoadFormat.Rtf
+				: text.StartsWith("\u00D0\u00CF\u0011\u00E0") ? LoadFormat.Doc
+				: text.StartsWith("PK") ? LoadFormat.Docx : LoadFormat.Text;
+			if (loadFormat != LoadFormat.Auto && loadFormat != LoadFormat.Text && loadFormat != content)
+			{
+				throw new InvalidDataException("The document " + fileName + " is not in the " + loadFormat + " format");
+			}
+			if (content == LoadFormat.Doc || content == LoadFormat.Docx)
+			{
+				throw new NotSupportedException("Only RTF and plain text documents are read here");
+			}
+			if (content == LoadFormat.Rtf && loadFormat != LoadFormat.Text)
 			{
 				new RtfReader(text, this).Read();
 			}
@@ -174,14 +189,15 @@ namespace Aspose.Words
 
 		public void Save(Stream stream, SaveFormat saveFormat)
 		{
-			if (saveFormat != SaveFormat.Pdf)
+			if (saveFormat != SaveFormat.AsposePdf)
 			{
-				throw new NotSupportedException("Only PDF is written");
+				throw new NotSupportedException("Only the Aspose.Pdf XML form is written");
 			}
 			List<string> lines = new List<string>();
 			foreach (Paragraph p in Paragraphs) lines.Add(p.GetText());
-			byte[] pdf = PdfText.Write(string.Join("\n", lines.ToArray()));
-			stream.Write(pdf, 0, pdf.Length);
+			XElement pdf = new XElement("Pdf", string.Join("\n", lines.ToArray()).Split('\f').Select(page =>
+				new XElement("Section", page.Split('\n').Select(line => new XElement("Text", new XElement("Segment", line))))));
+			pdf.Save(stream, SaveOptions.DisableFormatting);
 		}
 	}
 
@@ -392,14 +408,22 @@ namespace Aspose.Words
 			}
 		}
 
-		/// <summary>Reads the text of a group to its end, with nested groups and escapes.</summary>
-		private string CollectText()
+		/// <summary>
+		/// Reads the text of a group to its end, with nested groups and escapes. With runs given, the
+		/// text is also cut into runs where a nested group opens or closes.
+		/// </summary>
+		private string CollectText(List<string> runs = null)
 		{
 			StringBuilder text = new StringBuilder();
-			int depth = 1;
+			int depth = 1, runStart = 0;
 			while (m_i < m_s.Length)
 			{
 				char c = m_s[m_i];
+				if (runs != null && (c == '{' || c == '}') && text.Length > runStart)
+				{
+					runs.Add(text.ToString(runStart, text.Length - runStart));
+					runStart = text.Length;
+				}
 				if (c == '{') { depth++; m_i++; }
 				else if (c == '}') { m_i++; if (--depth == 0) break; }
 				else if (c == '\\')
@@ -422,7 +446,8 @@ namespace Aspose.Words
 		/// <summary>Reads a {\field{\*\fldinst ...}{\fldrslt ...}} group into field nodes.</summary>
 		private void ReadField()
 		{
-			string instruction = string.Empty, result = string.Empty;
+			string instruction = string.Empty;
+			List<string> result = new List<string>();
 			while (m_i < m_s.Length)
 			{
 				char c = m_s[m_i];
@@ -431,7 +456,7 @@ namespace Aspose.Words
 					m_i++;
 					string word = PeekWord();
 					if (word == "fldinst") instruction = CollectText();
-					else if (word == "fldrslt") result = CollectText();
+					else if (word == "fldrslt") CollectText(result);
 					else SkipGroup();
 				}
 				else if (c == '}') { m_i++; break; }
@@ -441,7 +466,8 @@ namespace Aspose.Words
 			m_para.Add(new FieldStart(instruction.Trim()));
 			m_para.Add(new Run(instruction));
 			m_para.Add(new FieldSeparator());
-			m_para.Add(new Run(result));
+			if (result.Count == 0) result.Add(string.Empty);
+			foreach (string run in result) m_para.Add(new Run(run));
 			m_para.Add(new FieldEnd());
 			m_run = null;
 		}

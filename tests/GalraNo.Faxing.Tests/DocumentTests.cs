@@ -79,6 +79,7 @@ namespace GalraNo.Faxing.Tests
 				@"Fax: {\field{\*\fldinst MERGEFIELD FMIToFaxUS}{\fldrslt «FMIToFaxUS»}}\par " +
 				@"From: {\field{\*\fldinst MERGEFIELD PracticeName}{\fldrslt x}} at {\field{\*\fldinst MERGEFIELD LocationName}{\fldrslt x}}\par " +
 				@"Pages: {\field{\*\fldinst MERGEFIELD NumberOfPages}{\fldrslt 0}}\par " +
+				@"Printed: {\field{\*\fldinst DATE \\@ ""MM-dd-yyyy""}{\fldrslt {\b 12}-{31}-1999}}\par " +
 				@"Date: {\field{\*\fldinst { DATE \\@ ""yyyy-MM-dd"" }}{\fldrslt {1999-12-31}}}\par}");
 			SentItem item = Item("tif", "II*");
 			item.CoverPage = "cover-test.doc";
@@ -94,6 +95,7 @@ namespace GalraNo.Faxing.Tests
 			Assert.Contains(@"(Fax: \(555\) 123-4567)", pdf);
 			Assert.Contains("(From: Main Street Clinic at North Office)", pdf);
 			Assert.Contains("(Pages: 2)", pdf);
+			Assert.Contains("(Printed: " + DateTime.Now.ToString("MM-dd-yyyy") + ")", pdf);
 			Assert.Contains("(Date: " + DateTime.Now.ToString("yyyy-MM-dd") + ")", pdf);
 		}
 

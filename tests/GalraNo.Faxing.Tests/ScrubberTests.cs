@@ -51,15 +51,18 @@ namespace GalraNo.Faxing.Tests
 			File.SetLastWriteTime(data + "FaxLOG/NgFaxMachine-Trace-0001.log", Old);
 			File.WriteAllText(data + "FaxLOG/NgFaxMachine-Trace-0000.log", "");
 
-			// Outbound status: two old rows with their files, two recent ones pending in the EMR.
-			string oldSent = Guid.NewGuid().ToString(), oldFailed = Guid.NewGuid().ToString();
+			// Outbound status: two old rows with their files, two recent ones pending in the EMR, one
+			// without a sent time.
+			string oldSent = Guid.NewGuid().ToString(), oldFailed = Guid.NewGuid().ToString(), unsent = Guid.NewGuid().ToString();
 			Guid sent = Emr.NewPendingFax(), failed = Emr.NewPendingFax();
 			Directory.CreateDirectory(queue + "Sent");
 			Directory.CreateDirectory(queue + "Failed");
 			File.WriteAllText(queue + "Sent/" + oldSent + ".tif", "");
 			File.WriteAllText(queue + "Failed/" + oldFailed + ".fmi", "");
 			Directory.CreateDirectory(data + "FaxDBS");
-			new XElement("DBFax", StatusRow(oldSent, "delivered", Old, queue), StatusRow(oldFailed, "fatal", Old, queue),
+			XElement unsentRow = StatusRow(unsent, "scheduled", Old, queue);
+			unsentRow.Element("SentTime").Value = "";
+			new XElement("DBFax", unsentRow, StatusRow(oldSent, "delivered", Old, queue), StatusRow(oldFailed, "fatal", Old, queue),
 				StatusRow(sent.ToString(), "delivered", DateTime.Now, queue), StatusRow(failed.ToString(), "deliver_failure", DateTime.Now, queue))
 				.Save(data + "FaxDBS/FaxStatusDB.xml");
 
@@ -77,9 +80,9 @@ namespace GalraNo.Faxing.Tests
 			Directory.CreateDirectory(data + "Archive/2000-01-01");
 			Directory.CreateDirectory(queue + "Archive/2000-01-01");
 
-			// FaxMan logs: the cutoff is PurgeFaxFilesDays, the last one set.
+			// FaxMan logs: the cutoff is AgedData, not the purge days.
 			Directory.CreateDirectory(run.Dir + "FaxManServer");
-			File.WriteAllLines(run.Dir + "FaxManServer/Failed.log", new[] { FaxManLine(1, DateTime.Now.AddDays(-70)), FaxManLine(2, DateTime.Now.AddDays(-10)) });
+			File.WriteAllLines(run.Dir + "FaxManServer/Failed.log", new[] { FaxManLine(1, DateTime.Now.AddDays(-70)), FaxManLine(7, DateTime.Now.AddDays(-45)), FaxManLine(2, DateTime.Now.AddDays(-10)) });
 			File.WriteAllLines(run.Dir + "FaxManServer/Completed.log", new[] { FaxManLine(3, DateTime.Now.AddDays(-70)), FaxManLine(4, DateTime.Now.AddDays(-10)) });
 			File.WriteAllLines(run.Dir + "FaxManServer/Received.log", new[] { FaxManLine(5, DateTime.Now.AddDays(-70)), FaxManLine(6, DateTime.Now.AddDays(-10)) });
 
@@ -102,6 +105,7 @@ namespace GalraNo.Faxing.Tests
 			string status = File.ReadAllText(data + "FaxDBS/FaxStatusDB.xml");
 			Assert.DoesNotContain(oldSent, status);
 			Assert.Contains(sent.ToString(), status);
+			Assert.Contains(unsent, status);
 
 			Assert.Contains(oldInbound.ToString(), File.ReadAllText(Directory.GetFiles(data + "Archive/" + oldDay, "In*.xml").Single()));
 			string inbound = File.ReadAllText(data + "FaxDBS/InboundFaxDB.xml");

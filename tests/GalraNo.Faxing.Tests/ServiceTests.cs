@@ -48,19 +48,26 @@ namespace GalraNo.Faxing.Tests
 				Assert.NotEmpty(run.Processes("GalraNo.Faxing.FaxEngine.exe"));
 				run.Stop();
 				Assert.True(TestEnv.WaitFor(() => run.Processes("GalraNo.Faxing.FaxEngine.exe").Count == 0, 10));
+				Assert.Contains("is NOW stopped", File.ReadAllText(run.Log));
 			}
 		}
 
 		[Fact]
-		public void WrongRightFaxPasswordFailsTheFax()
+		public void WrongRightFaxPasswordOrMissingDocumentFailsTheFax()
 		{
 			using (ServiceRun run = new ServiceRun("wrong-password"))
 			{
 				File.WriteAllText(Path.Combine(TestEnv.CreateRightFaxServer("localhost", run.Dir), "accounts"), TestEnv.RightFaxUser + "=changed\n");
+				// A fax whose document is still missing ten minutes after its fmi was written.
+				string missing = DropWithEmrRow(run, "5551234567");
+				File.Delete(run.Queue + missing + ".tif");
+				File.SetLastWriteTime(run.Queue + missing + ".fmi", DateTime.Now.AddMinutes(-11));
 				run.Start();
 				string id = DropWithEmrRow(run, "5551234567");
 
 				Assert.True(TestEnv.WaitFor(() => File.Exists(run.Queue + "Failed/" + id + ".fmi"), 90), File.ReadAllText(run.Log));
+				Assert.True(TestEnv.WaitFor(() => File.Exists(run.Queue + "Failed/" + missing + ".fmi"), 30), File.ReadAllText(run.Log));
+				Assert.Equal("Failed", Emr.Status(Guid.Parse(missing)));
 				Assert.Equal("Failed", Emr.Status(Guid.Parse(id)));
 				Assert.Contains("Wrong Password", (string)Emr.Scalar("SELECT failure_reason FROM fax_result WHERE fax_result_id = ?", Guid.Parse(id)));
 				Assert.True(TestEnv.WaitFor(() => TestEnv.Smtp.MessagesWith(id).Count > 0, 10));
@@ -106,16 +113,25 @@ namespace GalraNo.Faxing.Tests
 				File.WriteAllText(Path.Combine(server, "faxes", "7", "fax.txt"), "ToFaxNumber=5551234567\n");
 				string id = DropWithEmrRow(run, "5551234567");
 				Directory.CreateDirectory(Path.GetDirectoryName(run.FaxStatusDB));
-				File.WriteAllText(run.FaxStatusDB, new XElement("DBFax", new XElement("FaxStatus",
+				XElement row = new XElement("FaxStatus",
 					new XElement("FaxID", id), new XElement("JobID", "1001"), new XElement("StatusCode", "submitted"),
 					new XElement("StatusInfo", "RightFax fax submission success"), new XElement("SrvrRefID", "7"),
 					new XElement("ModifiedTime", DateTime.Now.ToString()), new XElement("SentTime", DateTime.Now.ToString()),
-					new XElement("Retries", "0"), new XElement("QueueFolder", run.Queue), new XElement("FaxService", "RightFax"))).ToString());
+					new XElement("Retries", "0"), new XElement("QueueFolder", run.Queue), new XElement("FaxService", "RightFax"));
+				// A row whose status cannot be read back ends its fax as failed.
+				string unreadable = DropWithEmrRow(run, "5551234567");
+				XElement unreadableRow = new XElement(row);
+				unreadableRow.Element("FaxID").Value = unreadable;
+				unreadableRow.Element("StatusCode").Value = "unknown";
+				File.WriteAllText(run.FaxStatusDB, new XElement("DBFax", row, unreadableRow).ToString());
 
 				run.Start();
 
 				Assert.True(TestEnv.WaitFor(() => File.Exists(run.Queue + "Sent/" + id + ".fmi"), 90), File.ReadAllText(run.Log));
 				Assert.Equal("delivered", (string)StatusRow(run, id).Element("StatusCode"));
+				Assert.True(TestEnv.WaitFor(() => File.Exists(run.Queue + "Failed/" + unreadable + ".fmi"), 30), File.ReadAllText(run.Log));
+				Assert.Equal("submission_failure", (string)StatusRow(run, unreadable).Element("StatusCode"));
+				Assert.Equal("Failed", Emr.Status(Guid.Parse(unreadable)));
 				Assert.Equal("7", Emr.Scalar("SELECT fax_id FROM fax_result WHERE fax_result_id = ?", Guid.Parse(id)).ToString());
 				Assert.Single(Directory.GetDirectories(Path.Combine(server, "faxes")));
 			}

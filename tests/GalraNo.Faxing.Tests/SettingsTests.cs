@@ -100,6 +100,18 @@ namespace GalraNo.Faxing.Tests
 			Assert.Contains(ODBCManager.SystemDSNList, d => d.DSNName == "SystemEmr");
 			ODBCDSN single = ODBCManager.GetSystemDSN("SystemEmr");
 			Assert.Equal("localhost", single.Values[System.Array.IndexOf(single.ValueNames, "Servername")]);
+			Assert.Null(ODBCManager.GetUserDSN("NoSuchDsn"));
+			Assert.Null(ODBCManager.OpenComplexSubKey(Registry.CurrentUser, @"SOFTWARE\NoSuchVendor\ODBC.INI", false));
+		}
+
+		[Fact]
+		public void MissingOnlineFaxSettingsTakeTheirDefaults()
+		{
+			ProtusParams.Initialize(false);
+			Assert.Equal(0, ProtusParams.UsrId);
+			Assert.Equal("", ProtusParams.UsrPwd);
+			Assert.StartsWith("https://", ProtusParams.MessagingURL);
+			Assert.StartsWith("https://", ProtusParams.ReportingURL);
 		}
 	}
 }

@@ -66,6 +66,17 @@ namespace GalraNo.Faxing.Tests
 			Assert.Equal(newFax, InboundFaxDB.Instance.GetRowByFileName("new.tif")["FaxId"]);
 			Assert.Null(InboundFaxDB.Instance.GetRow("p-3"));
 
+			// An update keeps its processed time, and a row of the same fax from another table
+			// replaces the one held.
+			DateTime processed = DateTime.Now.AddHours(1);
+			InboundFaxDB.Instance.UpdateAndSave(new InboundFax { FaxId = newFax, ProviderFaxId = "p-2", PortNumber = "1", SenderId = "x",
+				ReceivedDateTime = DateTime.Now, ProcessedDateTime = processed, Description = "", FileName = "new.tif" });
+			Assert.Equal(processed, InboundFaxDB.Instance.GetRow(newFax)["ProcessedDateTime"]);
+			DataTable copy = InboundFaxDB.Instance.GetDataSet().Tables["InboundFax"].Copy();
+			copy.Rows.Find(newFax)["FileName"] = "copy.tif";
+			InboundFaxDB.Instance.UpdateRow(copy.Rows.Find(newFax));
+			Assert.Equal("copy.tif", InboundFaxDB.Instance.GetRow(newFax)["FileName"]);
+
 			InboundFaxDB.Instance.BatchDeleteByDateAndSave(DateTime.Now.AddDays(-5));
 			InboundFaxDB.Instance.LoadData();
 			Assert.Null(InboundFaxDB.Instance.GetRow(oldFax));
