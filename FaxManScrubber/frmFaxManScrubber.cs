@@ -745,8 +745,8 @@ namespace FaxManScrubber
 						bool bUpdate = false;
 						SmartRow sr = faxResult[i];
 
-                        string strID = ((NGValue)sr[strIDName]).Value.ToString();
-						string strFaxStatus = ((NGValue)sr["fax_status"]).Value.ToString();
+                        string strID = sr[strIDName].Value.ToString();
+						string strFaxStatus = sr["fax_status"].Value.ToString();
 
 						
 						// Check if in the FaxMan DB
@@ -792,7 +792,7 @@ namespace FaxManScrubber
 								}
 									
 
-								if(((NGValue)sr["doc_id"]).GetString() == "")
+								if(sr["doc_id"].GetString() == "")
 								{
 									// A placeholder id is written only when doc_id is empty.
 									sr["doc_id"] = new SmartValue("11111111-1111-1111-1111-111111111111");

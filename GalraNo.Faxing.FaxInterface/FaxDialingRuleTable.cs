@@ -127,7 +127,7 @@ namespace GalraNo.Faxing.FaxInterface
 				dcRuleId.ColumnName = "RuleId";
 				dcRuleId.DataType = typeof(int);
 				dcRuleId.AllowDBNull = false;
-				dcRuleId.DefaultValue = (int)0;
+				dcRuleId.DefaultValue = 0;
 				dcRuleId.Unique = true;
 
 				DataColumn dcEnabled = dtSource.Columns.Add();
@@ -146,12 +146,12 @@ namespace GalraNo.Faxing.FaxInterface
 				DataColumn dcStripAtPosition = dtSource.Columns.Add();
 				dcStripAtPosition.ColumnName = "StripAtPosition";
 				dcStripAtPosition.DataType = typeof(int);
-				dcStripAtPosition.DefaultValue = (int)0;
+				dcStripAtPosition.DefaultValue = 0;
 
 				DataColumn dcStripAtDigitCount = dtSource.Columns.Add();
 				dcStripAtDigitCount.ColumnName = "StripAtDigitCount";
 				dcStripAtDigitCount.DataType = typeof(int);
-				dcStripAtDigitCount.DefaultValue = (int)0;
+				dcStripAtDigitCount.DefaultValue = 0;
 
 				DataColumn dcPrepend = dtSource.Columns.Add();
 				dcPrepend.ColumnName = "Prepend";
@@ -161,7 +161,7 @@ namespace GalraNo.Faxing.FaxInterface
 				DataColumn dcStripTrailingCount = dtSource.Columns.Add();
 				dcStripTrailingCount.ColumnName = "StripTrailingCount";
 				dcStripTrailingCount.DataType = typeof(int);
-				dcStripTrailingCount.DefaultValue = (int)0;
+				dcStripTrailingCount.DefaultValue = 0;
 
 				DataColumn dcAppend = dtSource.Columns.Add();
 				dcAppend.ColumnName = "Append";

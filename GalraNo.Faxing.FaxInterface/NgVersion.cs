@@ -87,7 +87,7 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 if (sdt.Count > 0)
                 {
-                    string sLatestVersion = ((NGValue)sdt[0]["db_schema"]).GetString();
+                    string sLatestVersion = sdt[0]["db_schema"].GetString();
                     // Major and minor are whole numbers joined by a dot, so "10.2" gives "10.2".
                     Regex rx = new Regex(@"\d+\.\d+");
                     Match m = rx.Match(sLatestVersion);
@@ -115,7 +115,7 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 if (sdt.Count > 0)
                 {
-                    string sLatestVersion = ((NGValue)sdt[0]["version"]).GetString();
+                    string sLatestVersion = sdt[0]["version"].GetString();
                     Regex rx = new Regex(@"\d+\.\d+");
                     Match m = rx.Match(sLatestVersion);
 

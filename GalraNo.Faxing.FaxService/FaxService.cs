@@ -78,7 +78,7 @@ namespace GalraNo.Faxing.FaxService
 			{
 				// GetCurrentMethod records OnStart as the source of the published error.
 				FaxErrors.PublishException(ex, 
-					MethodInfo.GetCurrentMethod() as MethodBase);
+					MethodInfo.GetCurrentMethod());
 			}
 		}
 
@@ -96,7 +96,7 @@ namespace GalraNo.Faxing.FaxService
 			catch(Exception ex)
 			{
 				FaxErrors.PublishException(ex, 
-					MethodInfo.GetCurrentMethod() as MethodBase);
+					MethodInfo.GetCurrentMethod());
 			}
 		}
 	}
