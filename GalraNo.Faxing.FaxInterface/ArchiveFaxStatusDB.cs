@@ -43,7 +43,7 @@ namespace GalraNo.Faxing.FaxInterface
 			if(File.Exists(_sFileName))
 			{
 				// Waits up to 10000 ms for the file. A null stream is treated as a timeout.
-				using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+				using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fs != null)
 					{
@@ -67,7 +67,7 @@ namespace GalraNo.Faxing.FaxInterface
 			// Check for empty filenames
 			if(!string.IsNullOrEmpty(_sFileName))
 			{
-				using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+				using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fs != null)
 					{

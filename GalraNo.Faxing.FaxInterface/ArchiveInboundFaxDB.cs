@@ -64,7 +64,7 @@ namespace GalraNo.Faxing.FaxInterface
 			if ( File.Exists(_sFileName))
 			{
 				// Using here so that the file gets closed on an error
-				using (FileStream fileSt = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+				using (FileStream fileSt = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fileSt != null)
 					{
@@ -99,7 +99,7 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			if( _sFileName != String.Empty )
 			{
-				using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+				using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fileSt != null)
 					{

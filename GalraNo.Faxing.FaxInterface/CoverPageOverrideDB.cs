@@ -55,7 +55,7 @@ namespace GalraNo.Faxing.FaxInterface
             ClearData();
             if (File.Exists(_sFileName))
             {
-                using (FileStream fsRead = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+                using (FileStream fsRead = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
                 {
                     if (fsRead != null)
                     {
@@ -100,7 +100,7 @@ namespace GalraNo.Faxing.FaxInterface
                 {
                     // The write helper opens with FileMode.Truncate, which needs the file to exist;
                     // every retry fails until the timeout if LoadData has not created it.
-                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
                     {
                         if (fsWrite != null)
                         {
@@ -132,7 +132,7 @@ namespace GalraNo.Faxing.FaxInterface
                 {
                     // The file is opened before the row is deleted, so a timeout leaves the
                     // in-memory set unchanged.
-                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
                     {
                         if (fsWrite != null)
                         {
@@ -164,7 +164,7 @@ namespace GalraNo.Faxing.FaxInterface
                 {
                     // As in DeleteRecordAndSave, the row only changes once the file is held open
                     // for writing.
-                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+                    using (FileStream fsWrite = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
                     {
                         if (fsWrite != null)
                         {

@@ -45,7 +45,7 @@ namespace GalraNo.Faxing.FaxInterface
 			this.ClearData();
       if (File.Exists(_sFileName))
       {
-        using (FileStream fs = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+        using (FileStream fs = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
         {
           if (fs != null)
           {
@@ -75,7 +75,7 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			if (_sFileName != string.Empty)
 			{
-        using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+        using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
         {
           if (returnFs != null)
           {
@@ -101,7 +101,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (_sFileName != string.Empty)
 				{
-          using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+          using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
             if (returnFs != null)
             {
@@ -128,7 +128,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (_sFileName != string.Empty)
 				{
-          using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+          using (FileStream returnFs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
             if (returnFs != null)
             {

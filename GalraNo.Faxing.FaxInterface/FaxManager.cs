@@ -203,7 +203,7 @@ namespace GalraNo.Faxing.FaxInterface
 
             try
             {
-                DateTime dtLastDayChangeTimestamp = DateTime.Parse("1980-01-01 12:00:00");
+                DateTime dtLastDayChangeTimestamp = DateTime.Parse(AlarmTimeCheck.NeverRanDate);
                 // The timestamp is recorded before clean-up starts, so a run that fails later
                 // still counts for the day.
                 dtLastDayChangeTimestamp = DateTime.Now;

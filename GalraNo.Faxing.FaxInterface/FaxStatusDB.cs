@@ -63,7 +63,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				//
 				// Read Data
-				using (FileStream fsFile  = FaxUtils.WaitForSharedFileRead( _sFileName, 10000))
+				using (FileStream fsFile  = FaxUtils.WaitForSharedFileRead( _sFileName, FaxUtils.timeoutDefault))
 				{				
 					if (fsFile != null)
 					{		
@@ -106,7 +106,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if(_sFileName != string.Empty)
 				{
-					using(FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using(FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if ( fsFile != null)
 						{
@@ -133,7 +133,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (_sFileName != string.Empty)
 				{
-					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if ( fsFile != null)
 						{
@@ -165,7 +165,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (_sFileName != string.Empty)
 				{
-					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if ( fsFile != null)
 						{
@@ -208,7 +208,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if (_sFileName != string.Empty)
 				{
-					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fsFile = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if ( fsFile != null)
 						{

@@ -13,7 +13,7 @@ namespace GalraNo.Faxing.FaxInterface
     /// </summary>
     public class FaxUtils
     {
-        const int timeoutDefault = 10000;   // 10 secs
+        internal const int timeoutDefault = 10000;   // 10 secs
         const int sleepDefault = 500;   // 0.5 sec
         #region Number utils
         public static string CleanPhoneNumber(string dirtyNumber)
@@ -389,12 +389,12 @@ namespace GalraNo.Faxing.FaxInterface
         {
             if (!File.Exists(sFile))
             {
-                throw FaxErrors.NewErr("DocCov", "Missing document: " + sFile);
+                throw FaxErrors.NewErr(FaxErrors.DocPrepare, "Missing document: " + sFile);
             }
             // A file that exists but stays locked for 10 s gets the same "Missing document" error.
             if (!FaxUtils.IsSharedFileReady(sFile, FaxUtils.timeoutDefault))
             {
-                throw FaxErrors.NewErr("DocCov", "Missing document: " + sFile);
+                throw FaxErrors.NewErr(FaxErrors.DocPrepare, "Missing document: " + sFile);
             }
         }
 

@@ -22,7 +22,7 @@ namespace GalraNo.Faxing.FaxInterface
                 TimeSpan diff = DateTime.UtcNow.Subtract(d2006);
                 // There are 10,000,000 ticks in a second, so this counts whole seconds since 1 Jan
                 // 2006, in UTC, which does not move back when daylight saving time ends.
-                lVal = diff.Ticks / 10000000; // Seconds Since 2006
+                lVal = diff.Ticks / TimeSpan.TicksPerSecond; // Seconds Since 2006
             } while (MostRecentValue >= lVal);
             // MostRecentValue is not locked, so two threads can get the same value.
             MostRecentValue = lVal;

@@ -71,7 +71,7 @@ namespace GalraNo.Faxing.FaxInterface
 			if ( File.Exists(_sFileName))
 			{
 				// Using here so that the file gets closed on an error
-				using (FileStream fileSt = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+				using (FileStream fileSt = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fileSt != null)
 					{
@@ -107,7 +107,7 @@ namespace GalraNo.Faxing.FaxInterface
 		{
 			if( _sFileName != String.Empty )
 			{
-				using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+				using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 				{
 					if (fileSt != null)
 					{
@@ -135,7 +135,7 @@ namespace GalraNo.Faxing.FaxInterface
 				{
 					// The file is opened before the row is changed, so a timeout throws with the
 					// in-memory table still untouched.
-					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fileSt != null)
 						{
@@ -162,7 +162,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if( _sFileName != String.Empty )
 				{
-					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fileSt != null)
 						{
@@ -200,7 +200,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if( _sFileName != String.Empty )
 				{
-					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream fileSt = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fileSt != null)
 						{

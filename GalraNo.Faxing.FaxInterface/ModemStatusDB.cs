@@ -51,7 +51,7 @@ namespace GalraNo.Faxing.FaxInterface
 				// A missing file is created from the empty data set.
 				if(File.Exists(_sFileName))
 				{
-					using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, 10000))
+					using (FileStream  fs = FaxUtils.WaitForSharedFileRead(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fs != null)
 						{
@@ -85,7 +85,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if(_sFileName != string.Empty)
 				{
-					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fs != null)
 						{
@@ -115,7 +115,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if(_sFileName != string.Empty)
 				{
-					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fs != null)
 						{
@@ -146,7 +146,7 @@ namespace GalraNo.Faxing.FaxInterface
 			{
 				if(_sFileName != string.Empty)
 				{
-					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, 10000))
+					using (FileStream  fs = FaxUtils.WaitForSharedFileWrite(_sFileName, FaxUtils.timeoutDefault))
 					{
 						if (fs != null)
 						{

@@ -219,28 +219,28 @@ namespace GalraNo.Faxing.SvcProvider.RightFax
 				{
 					FaxErrors.PublishException(exc, MethodInfo.GetCurrentMethod());
 					if(RightFaxParams.NTAuthentication)
-						throw FaxErrors.NewErr("DocSub", "NT login authentication failure");
+						throw FaxErrors.NewErr(FaxErrors.DocSubmit, "NT login authentication failure");
 					else
-						throw FaxErrors.NewErr("DocSub", "RightFax authentication login failure");
+						throw FaxErrors.NewErr(FaxErrors.DocSubmit, "RightFax authentication login failure");
 				}
 				else
 				if(exc.ErrorCode == -2147211602)
 				{
 					FaxErrors.PublishException(exc, MethodInfo.GetCurrentMethod());
-					throw FaxErrors.NewErr("DocSub", "Wrong Password");
+					throw FaxErrors.NewErr(FaxErrors.DocSubmit, "Wrong Password");
 				}
 				else
 				{
 					// Log a more general error information
 					FaxErrors.PublishException(exc, MethodInfo.GetCurrentMethod());
-					throw FaxErrors.NewErr("DocSub", exc.Message);
+					throw FaxErrors.NewErr(FaxErrors.DocSubmit, exc.Message);
 				}
 			}
 			catch(Exception e)
 			{
 				// Log a more general error information
 				FaxErrors.PublishException(e, MethodInfo.GetCurrentMethod());
-				throw FaxErrors.NewErr("DocSub", e.Message);
+				throw FaxErrors.NewErr(FaxErrors.DocSubmit, e.Message);
 			}
 			finally  
 			{
