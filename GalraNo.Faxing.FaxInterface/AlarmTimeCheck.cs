@@ -88,7 +88,7 @@ namespace GalraNo.Faxing.FaxInterface
             // check every minute, or every second when the alarm time is close.
             if (DateTime.Now.TimeOfDay > m_alarmTime || new TimeSpan(m_alarmTime.Ticks - DateTime.Now.TimeOfDay.Ticks).Minutes > 1)
             {
-                m_dateChangedTimer.Interval = m_dateChangedTimer.Interval = 1 * 60 * 1000;
+                m_dateChangedTimer.Interval = 1 * 60 * 1000;
             }
             else
             {

@@ -63,9 +63,6 @@ namespace GalraNo.Faxing.FaxInterface
                 string tmpRightFaxUserId = string.Empty;
                 string tmpRightFaxPassword = string.Empty;
 
-                tmpRightFaxUserId = string.Empty;
-                tmpRightFaxPassword = string.Empty;
-
                 // Gateway credentials and the on-top flag are optional per queue; a missing or
                 // empty key leaves an empty string or false. Login name and password have no such
                 // check and are always decrypted.

@@ -338,11 +338,11 @@ namespace GalraNo.Faxing.FaxInterface
                                             if (job.FaxQueue.IsDBConnected || !job.FMIFileInfo.UserAreaCodeRules)
                                             {
                                                 NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"SchedulingIntervalElapsed");
-                                                MachineAcquisition o = new MachineAcquisition(job);
+                                                MachineAcquisition machine = new MachineAcquisition(job);
                                                 // If QueueUserWorkItem returns false, scheduleJob
                                                 // stays true and the job goes back to the tail of
                                                 // the queue.
-                                                if (ThreadPool.QueueUserWorkItem(new WaitCallback(this.SubmitFaxThread), o))
+                                                if (ThreadPool.QueueUserWorkItem(new WaitCallback(this.SubmitFaxThread), machine))
                                                 {
                                                     NgDiags.Debug(MethodInfo.GetCurrentMethod(), @"started SubmitFaxThread");
                                                     scheduleJob = false;

@@ -65,7 +65,6 @@ namespace GalraNo.Faxing.FaxInterface
                         case ".wrd":
                         case ".doc":
                         case ".docx":
-                            outFile = string.Empty;
                             // The format is detected from the content: RTF, DOCX or binary Word.
                             outFile = ConvertToPDF(fileToConvert, Aspose.Words.LoadFormat.Auto, out documentPages);
                             numberOfPages += documentPages;
