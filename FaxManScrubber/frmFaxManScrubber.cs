@@ -153,7 +153,7 @@ namespace FaxManScrubber
 
 		private bool scrubbed = false;
 		private bool scrubbing = false;
-		private Thread m_scrubbingTherad = null;
+		private Thread m_scrubbingThread = null;
 
 		/// <summary>
 		/// Runs on a worker thread, so it must not touch controls; the counters are read by the UI
@@ -289,8 +289,8 @@ namespace FaxManScrubber
 				Thread.Sleep(15000);
 
 				// Start the scrubbing thread
-				m_scrubbingTherad = new Thread(new ThreadStart(this.Scrub));
-				m_scrubbingTherad.Start();
+				m_scrubbingThread = new Thread(new ThreadStart(this.Scrub));
+				m_scrubbingThread.Start();
 			}
 		}
 

@@ -1089,30 +1089,30 @@ namespace GalraNo.Faxing.FaxInterface
             {
                 m_dsDataSet = new System.Data.DataSet("DBCoverPageOverride");
 
-                System.Data.DataTable tableLocations;
+                System.Data.DataTable tableCoverPageOverride;
 
 
-                tableLocations = m_dsDataSet.Tables.Add();
+                tableCoverPageOverride = m_dsDataSet.Tables.Add();
 
-                tableLocations.TableName = "CoverPageOverride";
+                tableCoverPageOverride.TableName = "CoverPageOverride";
 
                 System.Data.DataColumn colDataSource;
 
-                colDataSource = tableLocations.Columns.Add();
+                colDataSource = tableCoverPageOverride.Columns.Add();
                 colDataSource.ColumnName = "DataSource";
                 colDataSource.DataType = System.Type.GetType("System.String");
                 colDataSource.AllowDBNull = false;
                 colDataSource.DefaultValue = string.Empty;
 
                 System.Data.DataColumn colType;
-                colType = tableLocations.Columns.Add();
+                colType = tableCoverPageOverride.Columns.Add();
                 colType.ColumnName = "Type";
                 colType.DataType = System.Type.GetType("System.String");
                 colType.AllowDBNull = false;
                 colType.DefaultValue = string.Empty;
 
                 System.Data.DataColumn colId;
-                colId = tableLocations.Columns.Add();
+                colId = tableCoverPageOverride.Columns.Add();
                 colId.ColumnName = "Id";
                 colId.DataType = System.Type.GetType("System.String");
                 colId.AllowDBNull = false;
@@ -1120,7 +1120,7 @@ namespace GalraNo.Faxing.FaxInterface
                 colId.Unique = false;
 
                 System.Data.DataColumn colCoverPageName;
-                colCoverPageName = tableLocations.Columns.Add();
+                colCoverPageName = tableCoverPageOverride.Columns.Add();
                 colCoverPageName.ColumnName = "CoverPageName";
                 colCoverPageName.DataType = System.Type.GetType("System.String");
                 colCoverPageName.AllowDBNull = false;
@@ -1131,7 +1131,7 @@ namespace GalraNo.Faxing.FaxInterface
 							colDataSource,
 							colId
 						};
-                tableLocations.PrimaryKey = dcPrimaryKey;
+                tableCoverPageOverride.PrimaryKey = dcPrimaryKey;
 
             }
 

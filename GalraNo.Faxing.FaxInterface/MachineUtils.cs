@@ -342,9 +342,9 @@ namespace GalraNo.Faxing.FaxInterface
 
             for (int i = 0; i < dateContentList.Count; i++)
             {
-                Aspose.Words.Run deletedRun = (Aspose.Words.Run)dateContentList[i];
+                Aspose.Words.Run dateRun = (Aspose.Words.Run)dateContentList[i];
 
-                deletedRun.Text = (string)dateFieldList[i];
+                dateRun.Text = (string)dateFieldList[i];
             }
         }
         #endregion Dates

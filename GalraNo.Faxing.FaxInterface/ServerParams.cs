@@ -64,7 +64,7 @@ namespace GalraNo.Faxing.FaxInterface
 		private int             m_SchedulingDelay = 10;
 		private bool            m_processEMRAreaCodeRules = true;
         private List<FaxDialingRule> m_faxDialingRule = new List<FaxDialingRule>();
-        private string m_ruleEvalueatedNumber = string.Empty;
+        private string m_ruleEvaluatedNumber = string.Empty;
 
 		public static void Initialize(bool getOnly)
 		{
@@ -596,7 +596,7 @@ namespace GalraNo.Faxing.FaxInterface
                     weight = rule.RuleWeight;
                     // The rewritten number is stored in shared static state, so concurrent
                     // evaluations can overwrite each other's result.
-                    m_params.m_ruleEvalueatedNumber = rule.EvaluatedResult;
+                    m_params.m_ruleEvaluatedNumber = rule.EvaluatedResult;
                 }
             }
 
@@ -612,7 +612,7 @@ namespace GalraNo.Faxing.FaxInterface
         {
             get
             {
-                return m_params.m_ruleEvalueatedNumber;
+                return m_params.m_ruleEvaluatedNumber;
             }
         }
 
